@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace ClippingTool.Services;
+
+public readonly record struct FfmpegProgress(
+    string Message,
+    double? Percent,
+    long BytesReceived,
+    long? TotalBytes);

@@ -1,0 +1,5 @@
+using Tmds.DBus.Protocol;
+
+namespace ClipFrog.Desktop.Services;
+
+public delegate void BodyWriter(ref MessageWriter writer);
