@@ -724,11 +724,11 @@ public partial class App : Application
     {
         switch (_flight.OnCancelKey())
         {
-            case CaptureCancelResult.CancelledRunningCapture:
+            case CaptureCancelResult.CaptureAborted:
                 TestHooks.Trace("capture cancelled by Esc");
                 ReleaseCancelKey();
                 break;
-            case CaptureCancelResult.DismissedOverlay:
+            case CaptureCancelResult.CloseWindow:
                 TestHooks.Trace("frozen screen closed by Esc (before focus)");
                 ReleaseCancelKey();
                 CancelInteractive();

@@ -56,3 +56,12 @@ public static class AnnotationShortcuts
             : null;
     }
 }
+
+public enum AnnotationShortcut
+{
+    None,
+    Cancel,
+    Copy,
+    Save,
+    Undo,
+}

@@ -48,3 +48,13 @@ public static class AnnotationToolSelection
   public static bool InteriorDragDraws(AnnotationDrawTool tool) =>
     tool != AnnotationDrawTool.None;
 }
+
+public enum AnnotationDrawTool
+{
+  None,
+  Pen,
+  Highlighter,
+  Arrow,
+  Rectangle,
+  Text,
+}

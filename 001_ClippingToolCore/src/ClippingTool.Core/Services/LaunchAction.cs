@@ -4,6 +4,19 @@ using System.Linq;
 
 namespace ClippingTool.Services;
 
+/// <summary>What a launch asks of ClipFrog. Show is a plain launch, Exit a newer build asking the running one to step down, Unknown a line the channel does not know.</summary>
+public enum LaunchAction
+{
+    None,
+    CaptureImage,
+    CaptureMotion,
+    ShowSettings,
+    Quit,
+    Show,
+    Exit,
+    Unknown,
+}
+
 public static class LaunchCommand
 {
     public static LaunchAction Parse(IReadOnlyList<string> args)
@@ -42,10 +55,11 @@ public static class LaunchCommand
     {
         LaunchAction.CaptureImage => "capture-image",
         LaunchAction.CaptureMotion => "capture-motion",
-        LaunchAction.Quit => "quit",
+        LaunchAction.Quit or LaunchAction.Exit => "quit",
         _ => "settings",
     };
 
     public static LaunchAction FromWire(string line) =>
-        string.IsNullOrWhiteSpace(line) ? LaunchAction.None : Parse(new[] { line });
+        string.IsNullOrWhiteSpace(line) ? LaunchAction.None
+            : Parse(new[] { line }) is var action && action != LaunchAction.None ? action : LaunchAction.Unknown;
 }

@@ -148,3 +148,19 @@ public readonly record struct NormalizedCrop(double X, double Y, double Width, d
 
     internal static string F(double v) => v.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
 }
+
+public enum LinuxStillBackend
+{
+    X11Grab,
+    Grim,
+    Spectacle,
+    GnomeScreenshot,
+    Portal,
+}
+
+public enum LinuxMotionBackend
+{
+    X11Grab,
+    WfRecorder,
+    PortalPipeWire,
+}

@@ -398,7 +398,7 @@ public sealed class XdgPortal : IDisposable
     private static string NewToken() => $"clipfrog{Environment.ProcessId}_{Interlocked.Increment(ref s_tokenCounter)}";
 
     /// <summary>Properties dicts are a{sv} of v; peel one variant layer before indexing into them.</summary>
-    private static VariantValue Unwrap(VariantValue value) => value.Type == VariantValueType.VariantValue ? value.GetItem(0) : value;
+    private static VariantValue Unwrap(VariantValue value) => value.Type == VariantValueType.Variant ? value.GetItem(0) : value;
 
     /// <summary>
     /// Portal methods answer immediately with a Request object path and report the outcome as a

@@ -132,7 +132,7 @@ public partial class AnnotationWindow : Window
             if (IsVisible && !LinuxDisplay.CoversVirtualScreen(this))
             {
                 var virtual_ = LinuxDisplay.Virtual(this);
-                Position = new PixelPoint(virtual_.X, virtual_.Y);
+                Position = new Avalonia.PixelPoint(virtual_.X, virtual_.Y);
             }
         }, TimeSpan.FromMilliseconds(250));
         // A surface the compositor will not make cover the desktop is closed
@@ -885,7 +885,7 @@ public partial class AnnotationWindow : Window
             _activeText is not null, _selecting);
         switch (action)
         {
-            case AnnotationShortcut.Close:
+            case AnnotationShortcut.Cancel:
                 e.Handled = true;
                 // While a note is being typed, Esc ends the note instead of
                 // discarding the whole capture behind it.

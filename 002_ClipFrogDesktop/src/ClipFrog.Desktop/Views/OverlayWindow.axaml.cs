@@ -55,7 +55,7 @@ public partial class OverlayWindow : Window
                 if (!LinuxDisplay.CoversVirtualScreen(this))
                 {
                     var virt = LinuxDisplay.Virtual(this);
-                    Position = new PixelPoint(virt.X, virt.Y);
+                    Position = new Avalonia.PixelPoint(virt.X, virt.Y);
                 }
             }, TimeSpan.FromMilliseconds(250));
 
