@@ -1,0 +1,143 @@
+using System.Diagnostics;
+
+namespace ClipFrog.Desktop.Tests;
+
+/// <summary>
+/// The built program run as a user runs it, on the shared display and bus, with
+/// its own HOME and XDG folders. Each start is its own login session (setsid),
+/// so runs of different tests never meet through the single-instance mutex.
+/// </summary>
+public sealed class ClipFrogRun : IDisposable
+{
+    private readonly DesktopHost _host;
+    private readonly List<Process> _started = [];
+
+    public ClipFrogRun(DesktopHost host)
+    {
+        _host = host;
+        Root = Directory.CreateTempSubdirectory("clipfrog-test-").FullName;
+        foreach (var dir in new[] { Home, ConfigHome, DataHome, RuntimeDir })
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        File.SetUnixFileMode(RuntimeDir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment = new Dictionary<string, string>
+        {
+            ["DISPLAY"] = host.Display,
+            ["WAYLAND_DISPLAY"] = "",
+            ["XDG_SESSION_TYPE"] = "x11",
+            ["DBUS_SESSION_BUS_ADDRESS"] = host.BusAddress,
+            ["HOME"] = Home,
+            ["XDG_CONFIG_HOME"] = ConfigHome,
+            ["XDG_DATA_HOME"] = DataHome,
+            ["XDG_RUNTIME_DIR"] = RuntimeDir,
+            ["CLIPFROG_TRACE"] = TracePath,
+            // No run reaches the product's download site: a closed local port.
+            ["CLIPFROG_DOWNLOADS"] = "http://127.0.0.1:9",
+        };
+    }
+
+    public static string AppPath => Path.Combine(AppContext.BaseDirectory, "ClipFrog");
+
+    public string Root { get; }
+
+    public string Home => Path.Combine(Root, "home");
+
+    public string ConfigHome => Path.Combine(Root, "config");
+
+    public string DataHome => Path.Combine(Root, "data");
+
+    public string RuntimeDir => Path.Combine(Root, "run");
+
+    public string TracePath => Path.Combine(Root, "trace.log");
+
+    public string SocketPath => Path.Combine(RuntimeDir, "clipfrog.sock");
+
+    /// <summary>The variables every start gets; a test may add or change them first.</summary>
+    public Dictionary<string, string> Environment { get; }
+
+    /// <summary>Starts the program and leaves it running.</summary>
+    public Process Start(params string[] args)
+    {
+        var process = DesktopHost.Spawn("setsid", [AppPath, .. args], Environment);
+        _started.Add(process);
+        return process;
+    }
+
+    /// <summary>Runs the program to its exit and returns its code and standard output.</summary>
+    public (int ExitCode, string Output) Run(params string[] args)
+    {
+        var process = Start(args);
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(20000))
+        {
+            DesktopHost.Stop(process);
+            throw new TimeoutException("clipfrog " + string.Join(' ', args) + " did not exit.");
+        }
+
+        return (process.ExitCode, output.Result);
+    }
+
+    /// <summary>Starts a resident instance and waits for its instance socket.</summary>
+    public Process StartResident(params string[] args)
+    {
+        var process = Start(args);
+        Assert.True(WaitFor(() => File.Exists(SocketPath)), "The instance socket did not appear.");
+        return process;
+    }
+
+    public string Trace => File.Exists(TracePath) ? File.ReadAllText(TracePath) : "";
+
+    public bool WaitForTrace(string text, int timeoutMs = 20000) => WaitFor(() => Trace.Contains(text), timeoutMs);
+
+    /// <summary>Names of the visible top-level windows on the display.</summary>
+    public IReadOnlyList<string> VisibleWindowNames()
+    {
+        var search = DesktopHost.Spawn("xdotool", ["search", "--onlyvisible", "--name", "."], new Dictionary<string, string> { ["DISPLAY"] = _host.Display });
+        var ids = search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        search.WaitForExit();
+        var names = new List<string>();
+        foreach (var id in ids)
+        {
+            var name = DesktopHost.Spawn("xdotool", ["getwindowname", id], new Dictionary<string, string> { ["DISPLAY"] = _host.Display });
+            names.Add(name.StandardOutput.ReadToEnd().Trim());
+            name.WaitForExit();
+        }
+
+        return names;
+    }
+
+    public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            if (condition())
+            {
+                return true;
+            }
+
+            Thread.Sleep(100);
+        }
+
+        return condition();
+    }
+
+    public void Dispose()
+    {
+        foreach (var process in _started)
+        {
+            DesktopHost.Stop(process);
+        }
+
+        try
+        {
+            Directory.Delete(Root, recursive: true);
+        }
+        catch (IOException)
+        {
+            // A file still held open; the temp folder is cleaned later.
+        }
+    }
+}
