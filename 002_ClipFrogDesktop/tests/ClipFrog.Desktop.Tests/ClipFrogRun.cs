@@ -27,6 +27,7 @@ public sealed class ClipFrogRun : IDisposable
             ["DISPLAY"] = host.Display,
             ["WAYLAND_DISPLAY"] = "",
             ["XDG_SESSION_TYPE"] = "x11",
+            ["XDG_CURRENT_DESKTOP"] = "",
             ["DBUS_SESSION_BUS_ADDRESS"] = host.BusAddress,
             ["HOME"] = Home,
             ["XDG_CONFIG_HOME"] = ConfigHome,
@@ -54,13 +55,24 @@ public sealed class ClipFrogRun : IDisposable
 
     public string SocketPath => Path.Combine(RuntimeDir, "clipfrog.sock");
 
+    public string SettingsPath => Path.Combine(ConfigHome, "ClipFrog", "settings.json");
+
+    public void WriteSettings(IReadOnlyDictionary<string, object> values)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+        File.WriteAllText(SettingsPath, System.Text.Json.JsonSerializer.Serialize(values));
+    }
+
+    public System.Text.Json.JsonElement ReadSettings() =>
+        System.Text.Json.JsonDocument.Parse(File.ReadAllText(SettingsPath)).RootElement;
+
     /// <summary>The variables every start gets; a test may add or change them first.</summary>
     public Dictionary<string, string> Environment { get; }
 
     /// <summary>Starts the program and leaves it running.</summary>
     public Process Start(params string[] args)
     {
-        var process = DesktopHost.Spawn("setsid", [AppPath, .. args], Environment);
+        var process = DesktopHost.Spawn("setsid", ["-w", AppPath, .. args], Environment);
         _started.Add(process);
         return process;
     }
@@ -83,8 +95,26 @@ public sealed class ClipFrogRun : IDisposable
     public Process StartResident(params string[] args)
     {
         var process = Start(args);
-        Assert.True(WaitFor(() => File.Exists(SocketPath)), "The instance socket did not appear.");
+        Assert.True(WaitFor(Answers), "The instance socket did not answer.");
         return process;
+    }
+
+    /// <summary>Whether the instance socket answers the build handshake.</summary>
+    public bool Answers()
+    {
+        try
+        {
+            using var client = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+            client.ReceiveTimeout = 1000;
+            client.Connect(new System.Net.Sockets.UnixDomainSocketEndPoint(SocketPath));
+            client.Send("hello\n"u8);
+            var buffer = new byte[64];
+            return client.Receive(buffer) > 0;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
     }
 
     public string Trace => File.Exists(TracePath) ? File.ReadAllText(TracePath) : "";

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using ClippingTool.Services;
 
 namespace ClippingTool.Models;
@@ -29,8 +30,10 @@ public sealed class AppSettings
     public string SaveFolder { get; set; } = "";
     public string ChromeColor { get; set; } = ChromeAccent.Default;
 
+    [JsonIgnore]
     public bool IsGifOutput => !string.Equals(MotionOutput, "mp4", StringComparison.OrdinalIgnoreCase);
 
+    [JsonIgnore]
     public bool RecordsUntilStopped => MaxDurationSeconds <= 0;
 
     /// <summary>Brings loaded or typed values into range.</summary>

@@ -9,7 +9,7 @@ namespace ClippingTool.Services;
 /// </summary>
 public static class SettingsStore
 {
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static string ConfigDirectory => Path.Combine(XdgHome("XDG_CONFIG_HOME", ".config"), "ClipFrog");
 
