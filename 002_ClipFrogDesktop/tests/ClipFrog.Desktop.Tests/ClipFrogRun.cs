@@ -87,6 +87,21 @@ public sealed class ClipFrogRun : IDisposable
         return process;
     }
 
+    /// <summary>Serves <paramref name="folder"/> as the download site (the stand-in in stubs/) and points the program at it.</summary>
+    public void ServeDownloads(string folder)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "download-server.py")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+
+        var server = DesktopHost.Spawn("python3", [Path.Combine(root, "stubs", "download-server.py"), folder], null);
+        _started.Add(server);
+        server.BeginErrorReadLine();
+        Environment["CLIPFROG_DOWNLOADS"] = server.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The download site did not start.");
+    }
+
     public string Trace => File.Exists(TracePath) ? File.ReadAllText(TracePath) : "";
 
     public bool WaitForTrace(string text, int timeoutMs = 20000) => WaitFor(() => Trace.Contains(text), timeoutMs);
