@@ -42,7 +42,7 @@ public partial class RecordingHudWindow : Window
     private void PositionNear(ScreenRegion region)
     {
         var display = LinuxDisplay.Virtual(this);
-        var x = Math.Clamp(region.PhysicalX + region.PhysicalWidth - 240, display.X + 16, display.X + display.Width - 240);
+        var x = Math.Clamp(region.PhysicalX + region.PhysicalWidth - 360, display.X + 16, display.X + display.Width - 360);
         var y = Math.Clamp(region.PhysicalY - 64, display.Y + 16, display.Y + display.Height - 72);
         Position = new Avalonia.PixelPoint(x, y);
     }
