@@ -97,13 +97,13 @@ public static class LinuxMotionRecorder
 
             var (streams, _) = await portal.StartScreenCastAsync(handle, cursor, null, cancellationToken);
             var stream = streams[0];
-            var bounds = monitors.Select(m => (m.X, m.Y, Width: m.W, Height: m.H)).ToList();
             var index = stream is { HasPosition: true, HasSize: true }
-                ? LinuxCapturePlan.MonitorForStream(bounds, stream.X, stream.Y, stream.Width, stream.Height)
+                ? LinuxCapturePlan.MonitorForStream(monitors, stream.X, stream.Y, stream.Width, stream.Height)
                 : -1;
             if (index < 0)
             {
-                index = LinuxCapturePlan.MonitorFor(region, bounds);
+                // Unknown geometry: the shared screen is taken to be the one the region lies on.
+                index = LinuxCapturePlan.MonitorFor(region, monitors);
             }
 
             if (index < 0)
@@ -111,8 +111,8 @@ public static class LinuxMotionRecorder
                 throw new InvalidOperationException("The shared screen could not be matched to a monitor.");
             }
 
-            var monitor = bounds[index];
-            var crop = LinuxCapturePlan.CropWithin(region, monitor.X, monitor.Y, monitor.Width, monitor.Height);
+            var monitor = monitors[index];
+            var crop = LinuxCapturePlan.CropWithin(region, monitor.X, monitor.Y, monitor.W, monitor.H);
             using var remote = await portal.OpenPipeWireRemoteAsync(handle);
             var fd = -1;
             if (remote is not null)
@@ -123,6 +123,7 @@ public static class LinuxMotionRecorder
 
             using var gst = Start("gst-launch-1.0", FfmpegCaptureArguments.GstPipeWireToY4m(stream.NodeId, fd, settings.Fps), output: true);
             remote?.Dispose();
+            _ = gst.StandardError.ReadToEndAsync(CancellationToken.None);
             using var encoder = Start(ffmpegPath, FfmpegCaptureArguments.LinuxY4mCrop(crop, settings, rawPath));
             var pump = gst.StandardOutput.BaseStream.CopyToAsync(encoder.StandardInput.BaseStream).ContinueWith(
                 _ =>
