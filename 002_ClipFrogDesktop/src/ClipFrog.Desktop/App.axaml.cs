@@ -77,7 +77,7 @@ public partial class App : Application
         {
             return;
         }
-        if (_overlay != null || _annotation != null)
+        if (_overlay != null)
         {
             CancelInteractive();
             return;
@@ -417,7 +417,7 @@ public partial class App : Application
     /// </summary>
     private async Task BeginCaptureAsync(ToolCaptureMode mode)
     {
-        if (_busy)
+        if (_busy && _annotation == null)
         {
             return;
         }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Media.Imaging;
 using ClippingTool.Services;
 
@@ -24,8 +25,107 @@ public sealed class FreezeCapture
     public int PixelHeight => Bitmap.PixelSize.Height;
 }
 
+/// <summary>Freezes the whole virtual screen with the first still backend of <c>LinuxCapturePlan</c> that works.</summary>
 public static class LinuxScreenCapture
 {
-    public static Task<FreezeCapture> CaptureVirtualScreenAsync(LinuxDesktopSession session, CancellationToken cancellationToken, string? ffmpegPath) =>
-        throw new NotImplementedException("Capture image: freeze the screen, frame a region, annotate, then Copy / Save / Cancel");
+    public static Task<FreezeCapture> CaptureVirtualScreenAsync(LinuxDesktopSession session, CancellationToken cancellationToken, string? ffmpegPath)
+    {
+        var ffmpeg = File.Exists(ffmpegPath) ? ffmpegPath : LinuxProcess.FindCommand("ffmpeg");
+        var tools = new LinuxToolAvailability(
+            Ffmpeg: ffmpeg is not null,
+            Grim: LinuxProcess.FindCommand("grim") is not null,
+            Spectacle: LinuxProcess.FindCommand("spectacle") is not null,
+            GnomeScreenshot: LinuxProcess.FindCommand("gnome-screenshot") is not null,
+            PortalBus: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS")));
+        return FirstWorkingAsync(
+            LinuxCapturePlan.StillOrder(session, tools),
+            backend => GrabAsync(backend, session, ffmpeg, cancellationToken),
+            CapturePermissionCopy.Still(session),
+            cancellationToken);
+    }
+
+    /// <summary>Tries each backend in order; a failure falls through to the next, none working throws <paramref name="failure"/>.</summary>
+    internal static async Task<T> FirstWorkingAsync<T>(
+        IEnumerable<LinuxStillBackend> order, Func<LinuxStillBackend, Task<T>> attempt, string failure, CancellationToken cancellationToken)
+    {
+        foreach (var backend in order)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            try
+            {
+                return await attempt(backend);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                TestHooks.Trace($"still backend {backend} failed: {ex.Message}");
+            }
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+        throw new InvalidOperationException(failure);
+    }
+
+    private static async Task<FreezeCapture> GrabAsync(LinuxStillBackend backend, LinuxDesktopSession session, string? ffmpeg, CancellationToken cancellationToken)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"clipfrog-freeze-{Guid.NewGuid():N}.png");
+        try
+        {
+            switch (backend)
+            {
+                case LinuxStillBackend.X11Grab:
+                    await RunAsync(ffmpeg!, cancellationToken, "-loglevel", "error", "-y", "-f", "x11grab", "-draw_mouse", "0",
+                        "-i", session.X11Display!, "-frames:v", "1", path);
+                    break;
+                case LinuxStillBackend.Grim:
+                    await RunAsync("grim", cancellationToken, path);
+                    break;
+                case LinuxStillBackend.Spectacle:
+                    await RunAsync("spectacle", cancellationToken, "--background", "--nonotify", "--fullscreen", "--output", path);
+                    break;
+                case LinuxStillBackend.GnomeScreenshot:
+                    await RunAsync("gnome-screenshot", cancellationToken, "--file=" + path);
+                    break;
+                case LinuxStillBackend.Portal:
+                    using (var portal = await XdgPortal.ConnectAsync())
+                    {
+                        path = new Uri(await portal.ScreenshotAsync(false, cancellationToken)).LocalPath;
+                    }
+                    break;
+            }
+
+            TestHooks.Trace($"still backend {backend}");
+            await using var stream = File.OpenRead(path);
+            return new FreezeCapture(new Bitmap(stream), 0, 0);
+        }
+        finally
+        {
+            FfmpegService.TryDelete(path);
+        }
+    }
+
+    private static async Task RunAsync(string file, CancellationToken cancellationToken, params string[] args)
+    {
+        var info = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardError = true };
+        foreach (var arg in args)
+        {
+            info.ArgumentList.Add(arg);
+        }
+
+        using var process = Process.Start(info) ?? throw new InvalidOperationException(file + " did not start.");
+        var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
+
+        if (process.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"{Path.GetFileName(file)} exited with code {process.ExitCode}: {(await error).Trim()}");
+        }
+    }
 }

@@ -114,6 +114,7 @@ public partial class AnnotationWindow : Window
             }
         };
         SizeChanged += (_, _) => PlaceAll();
+        ActionBar.SizeChanged += (_, _) => { if (!_selecting) PlaceChrome(); };
     }
 
     public event EventHandler? SelectionFinished;
@@ -493,7 +494,7 @@ public partial class AnnotationWindow : Window
         }
         else if (_drawing)
         {
-            if (_stroke is not null) _stroke.Points.Add(point);
+            if (_stroke is not null) _stroke.Points = [.. _stroke.Points, point];
             else if (_arrow is not null && _arrowHead is not null)
             {
                 _arrow.EndPoint = point;
