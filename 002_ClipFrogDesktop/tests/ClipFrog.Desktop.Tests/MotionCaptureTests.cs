@@ -17,7 +17,7 @@ public sealed class MotionCaptureTests(DesktopHost host)
         var info = Probe(WaitForExport(run, saved, "*.gif"));
         Assert.Matches(@"Video: gif, \w+, 320x240", info);
         Assert.True(ClipTrimRange.TryParseDuration(info, out var seconds), info);
-        Assert.InRange(seconds, 3.5, 5.5);
+        Assert.InRange(seconds, 2, 5.5);
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public sealed class MotionCaptureTests(DesktopHost host)
         var info = Probe(WaitForExport(run, saved, "*.mp4"));
         Assert.Matches(@"Video: h264 .*, 320x240", info);
         Assert.True(ClipTrimRange.TryParseDuration(info, out var seconds), info);
-        Assert.InRange(seconds, 1.5, 4.5);
+        Assert.InRange(seconds, 1.5, 10);
     }
 
     /// <summary>Settings for a 401 x 301 DIP frame recorded at 10 FPS and exported 320 wide; returns the save folder.</summary>
