@@ -100,6 +100,32 @@ public readonly record struct HotkeySpec(HotkeyKey Key, HotkeyModifiers Modifier
         return string.Join('+', parts);
     }
 
+    /// <summary>The chord in the XDG shortcuts trigger syntax of the GlobalShortcuts portal, e.g. <c>CTRL+SHIFT+a</c>, <c>LOGO+Print</c>.</summary>
+    public string ToPortalTrigger()
+    {
+        if (Key == HotkeyKey.None)
+        {
+            return "";
+        }
+
+        var parts = new List<string>();
+        if (Modifiers.HasFlag(HotkeyModifiers.Control)) parts.Add("CTRL");
+        if (Modifiers.HasFlag(HotkeyModifiers.Shift)) parts.Add("SHIFT");
+        if (Modifiers.HasFlag(HotkeyModifiers.Alt)) parts.Add("ALT");
+        if (Modifiers.HasFlag(HotkeyModifiers.Super)) parts.Add("LOGO");
+        parts.Add(Key switch
+        {
+            >= HotkeyKey.A and <= HotkeyKey.Z => ((char)('a' + (Key - HotkeyKey.A))).ToString(),
+            >= HotkeyKey.D0 and <= HotkeyKey.D9 => ((char)('0' + (Key - HotkeyKey.D0))).ToString(),
+            HotkeyKey.PrintScreen => "Print",
+            HotkeyKey.Space => "space",
+            HotkeyKey.Enter => "Return",
+            HotkeyKey.NumpadEnter => "KP_Enter",
+            _ => Key.ToString(),
+        });
+        return string.Join('+', parts);
+    }
+
     private static bool TryParseKey(string name, out HotkeyKey key)
     {
         if (name.Length == 1 && char.IsAsciiDigit(name[0]))

@@ -257,7 +257,7 @@ public sealed class LinuxHotkeyService : IDisposable
     /// Records a BadAccess on the display being grabbed; errors from any
     /// other display go to the handler that was installed before.
     /// </summary>
-    private static int TrapError(nint display, nint errorEvent)
+    private static unsafe int TrapError(nint display, nint errorEvent)
     {
         if (display == s_trapDisplay && s_trapDisplay != 0)
         {
@@ -269,7 +269,7 @@ public sealed class LinuxHotkeyService : IDisposable
 
         var previous = s_previousHandler;
         if (previous != 0 && previous != s_trapHandler)
-            return Marshal.GetDelegateForFunctionPointer<XErrorHandler>(previous)(display, errorEvent);
+            return ((delegate* unmanaged[Cdecl]<nint, nint, int>)previous)(display, errorEvent);
         return 0;
     }
 

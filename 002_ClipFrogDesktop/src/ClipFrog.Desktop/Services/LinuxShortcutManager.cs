@@ -1,4 +1,6 @@
+using Avalonia.Threading;
 using ClippingTool.Models;
+using ClippingTool.Services;
 
 namespace ClipFrog.Desktop.Services;
 
@@ -8,6 +10,16 @@ namespace ClipFrog.Desktop.Services;
 /// </summary>
 public sealed class LinuxShortcutManager : IDisposable
 {
+    private const string PortalInterface = "org.freedesktop.portal.GlobalShortcuts";
+    private const string ImageId = "capture-image";
+    private const string MotionId = "capture-motion";
+
+    private LinuxHotkeyService? _x11;
+    private XdgPortal? _portal;
+    private string? _session;
+    private IDisposable? _watch;
+
+    /// <summary>Raised on the UI thread.</summary>
     public event Action? ImagePressed;
     public event Action? MotionPressed;
 
@@ -17,11 +29,97 @@ public sealed class LinuxShortcutManager : IDisposable
     /// <summary>Shown under the hotkey boxes; null when both chords are registered.</summary>
     public string? Status { get; private set; }
 
+    /// <summary>Registers the settings' chords in place of the previous ones.</summary>
     /// <returns>Null when both chords are registered, else the error text.</returns>
-    public Task<string?> ApplyAsync(AppSettings settings) =>
-        throw new NotImplementedException("Global hotkeys: the image and motion chords start captures from anywhere");
+    public async Task<string?> ApplyAsync(AppSettings settings)
+    {
+        var session = LinuxDesktopSession.FromEnvironment();
+        string? error;
+        try
+        {
+            error = session.IsWayland ? await ApplyPortalAsync(settings, session)
+                : session.HasXDisplay ? ApplyX11(settings, session)
+                : CapturePermissionCopy.Hotkey(session, Launcher);
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+        }
+
+        Status = error;
+        TestHooks.Trace("hotkeys " + (error ?? "registered"));
+        return error;
+    }
+
+    private string? ApplyX11(AppSettings settings, LinuxDesktopSession session)
+    {
+        if (_x11 == null)
+        {
+            // The service already raises its events on the UI thread.
+            _x11 = new LinuxHotkeyService();
+            _x11.ImagePressed += () => ImagePressed?.Invoke();
+            _x11.MotionPressed += () => MotionPressed?.Invoke();
+        }
+
+        _x11.Apply(settings);
+        return _x11.Taken.Count == 0
+            ? null
+            : $"Already taken: {string.Join(", ", _x11.Taken)}. " + CapturePermissionCopy.Hotkey(session, Launcher);
+    }
+
+    /// <summary>One portal session for the app's life; each apply binds the chords as preferred triggers.</summary>
+    private async Task<string?> ApplyPortalAsync(AppSettings settings, LinuxDesktopSession session)
+    {
+        HotkeySpec.TryParse(settings.ImageHotkey, out var image);
+        HotkeySpec.TryParse(settings.MotionHotkey, out var motion);
+        try
+        {
+            _portal ??= await XdgPortal.ConnectAsync();
+            if (_session == null)
+            {
+                var created = await _portal.CreateSessionAsync(PortalInterface, CancellationToken.None);
+                _watch = await _portal.WatchShortcutsAsync(created, OnActivated);
+                _session = created;
+            }
+
+            var bound = await _portal.BindShortcutsAsync(
+                _session,
+                [(ImageId, "Capture image", image.ToPortalTrigger()), (MotionId, "Capture motion", motion.ToPortalTrigger())],
+                CancellationToken.None);
+            if (bound.ContainsKey(ImageId) && bound.ContainsKey(MotionId))
+            {
+                return null;
+            }
+        }
+        catch (Exception)
+        {
+            // No portal, or it refused: the copy below says what still works.
+        }
+
+        return CapturePermissionCopy.Hotkey(session, Launcher);
+    }
+
+    /// <summary>Runs on the bus connection's thread.</summary>
+    private void OnActivated(string id) => Dispatcher.UIThread.Post(() =>
+        (id == ImageId ? ImagePressed : id == MotionId ? MotionPressed : null)?.Invoke());
 
     public void Dispose()
     {
+        _x11?.Dispose();
+        _x11 = null;
+        _watch?.Dispose();
+        _watch = null;
+        if (_portal is { } portal)
+        {
+            if (_session is { } session)
+            {
+                Task.Run(() => portal.CloseSessionAsync(session)).Wait(1000);
+            }
+
+            portal.Dispose();
+        }
+
+        _portal = null;
+        _session = null;
     }
 }

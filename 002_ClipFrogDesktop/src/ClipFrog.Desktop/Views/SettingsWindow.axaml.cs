@@ -151,7 +151,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
 
   private static HotkeyKey MapKey(Key key)
   {
-    if (key == Key.PrintScreen)
+    if (key is Key.Print or Key.PrintScreen)
     {
       return HotkeyKey.PrintScreen;
     }
