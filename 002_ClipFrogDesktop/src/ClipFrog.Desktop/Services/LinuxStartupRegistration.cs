@@ -21,7 +21,11 @@ public static class LinuxStartupRegistration
     {
         if (!enabled)
         {
-            File.Delete(EntryPath);
+            if (IsEnabled())
+            {
+                File.Delete(EntryPath);
+            }
+
             return;
         }
 
