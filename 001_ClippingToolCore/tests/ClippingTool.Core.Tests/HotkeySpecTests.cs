@@ -18,6 +18,18 @@ public sealed class HotkeySpecTests
         Assert.Equal("Ctrl+Shift+A", chord.ToDisplay());
     }
 
+    [Fact]
+    public void DisplayTextParsesBackToTheSameChord()
+    {
+        Assert.True(HotkeySpec.TryFromKey(HotkeyKey.D7, HotkeyModifiers.Win | HotkeyModifiers.Alt, out var chord));
+        Assert.Equal("Alt+Super+7", chord.ToDisplay());
+        Assert.True(HotkeySpec.TryParse(" alt + WIN + 7 ", out var read));
+        Assert.Equal(chord, read);
+        Assert.False(HotkeySpec.TryParse("Ctrl+A+B", out _));
+        Assert.False(HotkeySpec.TryParse("Ctrl+Shift", out _));
+        Assert.Equal("", default(HotkeySpec).ToDisplay());
+    }
+
     [Theory]
     [InlineData("Ctrl+Shift+A", "CTRL+SHIFT+a")]
     [InlineData("Super+PrintScreen", "LOGO+Print")]
