@@ -1,0 +1,97 @@
+using System.Buffers.Binary;
+using System.Text;
+
+namespace ClipFrog.Desktop.Tests;
+
+[Collection("desktop")]
+public sealed class CaptureImageTests(DesktopHost host)
+{
+    // x, y, width, height in DIPs; Xvfb runs at one pixel per DIP.
+    private const int X = 131, Y = 93, W = 333, H = 211;
+
+    [Fact]
+    public void SaveWritesExactlyTheFramedPixelsOfTheFrozenScreenToDownloads()
+    {
+        using var run = Resident("save");
+        var reference = Path.Combine(run.Root, "reference.png");
+        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
+            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+
+        run.Run("--capture-image");
+        var downloads = Path.Combine(run.Home, "Downloads");
+        Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0), run.Trace);
+        var saved = Assert.Single(Directory.GetFiles(downloads));
+        Assert.Matches(@"^ClipFrog-\d{8}-\d{6}\.png$", Path.GetFileName(saved));
+        Assert.Equal((W, H), PngSize(saved));
+        Assert.Equal(Rgb(run, reference), Rgb(run, saved));
+    }
+
+    [Fact]
+    public void CopyPutsThePngOnTheClipboardAndInTheClipsFolder()
+    {
+        using var run = Resident("copy");
+        run.Run("--capture-image");
+        var clips = Path.Combine(run.DataHome, "ClipFrog", "clips");
+        Assert.True(run.WaitForTrace("clipboard xclip image/png"), run.Trace);
+        var clip = Assert.Single(Directory.GetFiles(clips, "clip-*.png"));
+        Assert.Equal((W, H), PngSize(clip));
+
+        Assert.Contains("image/png", Encoding.UTF8.GetString(Tool(run, "xclip", "-selection", "clipboard", "-t", "TARGETS", "-o")));
+        Assert.Equal(File.ReadAllBytes(clip), Tool(run, "xclip", "-selection", "clipboard", "-t", "image/png", "-o"));
+    }
+
+    [Fact]
+    public void TheHotkeyAgainOrEscWhileTheScreenIsBeingFrozenCancelsTheCapture()
+    {
+        using var run = new ClipFrogRun(host);
+        run.Environment["CLIPFROG_CAPTURE_DELAY_MS"] = "30000";
+        run.StartResident("--tray");
+
+        run.Run("--capture-image");
+        Assert.True(run.WaitForTrace("capture start Image"), run.Trace);
+        run.Run("--capture-image");
+        Assert.True(run.WaitForTrace("capture cancelled by hotkey"), run.Trace);
+
+        run.Run("--capture-image");
+        Assert.True(ClipFrogRun.WaitFor(() => run.Trace.Split("cancel-key grabbed").Length == 3), run.Trace);
+        Tool(run, "xdotool", "key", "Escape");
+        Assert.True(run.WaitForTrace("capture cancelled by Esc"), run.Trace);
+        Assert.DoesNotContain("frozen screen shown", run.Trace);
+    }
+
+    /// <summary>A resident instance that frames the test region and copies or saves it by itself, over a patterned desktop.</summary>
+    private ClipFrogRun Resident(string action)
+    {
+        var run = new ClipFrogRun(host);
+        var pattern = Path.Combine(run.Root, "pattern.png");
+        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc2=s=320x240", "-frames:v", "1", pattern);
+        // Tiles the root window with it (display answers 1 even then).
+        DesktopHost.Spawn("display", ["-window", "root", pattern], new Dictionary<string, string> { ["DISPLAY"] = host.Display }).WaitForExit(20000);
+        // A tray host, so no settings window opens over the frozen screen.
+        host.StartTrayHost();
+        run.Environment["CLIPFROG_SELECTION"] = $"{X},{Y},{W},{H}";
+        run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action;
+        run.StartResident("--tray");
+        return run;
+    }
+
+    /// <summary>Runs an X11 or FFmpeg tool on the test display and returns its standard output.</summary>
+    private byte[] Tool(ClipFrogRun run, string file, params string[] args)
+    {
+        var process = DesktopHost.Spawn(file, args, new Dictionary<string, string> { ["DISPLAY"] = host.Display });
+        using var output = new MemoryStream();
+        process.StandardOutput.BaseStream.CopyTo(output);
+        Assert.True(process.WaitForExit(20000), file + " did not exit.");
+        Assert.True(process.ExitCode == 0, $"{file} failed: {process.StandardError.ReadToEnd()}\n{run.Trace}");
+        return output.ToArray();
+    }
+
+    private byte[] Rgb(ClipFrogRun run, string png) =>
+        Tool(run, "ffmpeg", "-loglevel", "error", "-i", png, "-f", "rawvideo", "-pix_fmt", "rgb24", "-");
+
+    private static (int, int) PngSize(string png)
+    {
+        var bytes = File.ReadAllBytes(png);
+        return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
+    }
+}
