@@ -68,7 +68,7 @@ public sealed class CaptureImageTests(DesktopHost host)
         // Tiles the root window with it (display answers 1 even then).
         DesktopHost.Spawn("display", ["-window", "root", pattern], new Dictionary<string, string> { ["DISPLAY"] = host.Display }).WaitForExit(20000);
         // A tray host, so no settings window opens over the frozen screen.
-        host.StartTrayHost();
+        run.UseTrayHost();
         run.Environment["CLIPFROG_SELECTION"] = $"{X},{Y},{W},{H}";
         run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action;
         run.StartResident("--tray");

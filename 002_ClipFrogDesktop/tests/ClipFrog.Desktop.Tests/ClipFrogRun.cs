@@ -11,6 +11,7 @@ public sealed class ClipFrogRun : IDisposable
 {
     private readonly DesktopHost _host;
     private readonly List<Process> _started = [];
+    private TrayHost? _tray;
 
     public ClipFrogRun(DesktopHost host)
     {
@@ -68,6 +69,9 @@ public sealed class ClipFrogRun : IDisposable
 
     /// <summary>The variables every start gets; a test may add or change them first.</summary>
     public Dictionary<string, string> Environment { get; }
+
+    /// <summary>Runs a tray host for as long as this run lasts.</summary>
+    public void UseTrayHost() => _tray ??= new TrayHost(_host);
 
     /// <summary>Starts the program and leaves it running.</summary>
     public Process Start(params string[] args)
@@ -175,6 +179,8 @@ public sealed class ClipFrogRun : IDisposable
         {
             DesktopHost.Stop(process);
         }
+
+        _tray?.Dispose();
 
         try
         {
