@@ -84,36 +84,14 @@ public readonly record struct HotkeySpec(HotkeyKey Key, HotkeyModifiers Modifier
         return TryFromKey(key, modifiers, out spec);
     }
 
-    public string ToDisplay()
-    {
-        if (Key == HotkeyKey.None)
-        {
-            return "";
-        }
-
-        var parts = new List<string>();
-        if (Modifiers.HasFlag(HotkeyModifiers.Control)) parts.Add("Ctrl");
-        if (Modifiers.HasFlag(HotkeyModifiers.Shift)) parts.Add("Shift");
-        if (Modifiers.HasFlag(HotkeyModifiers.Alt)) parts.Add("Alt");
-        if (Modifiers.HasFlag(HotkeyModifiers.Super)) parts.Add("Super");
-        parts.Add(Key is >= HotkeyKey.D0 and <= HotkeyKey.D9 ? ((char)('0' + (Key - HotkeyKey.D0))).ToString() : Key.ToString());
-        return string.Join('+', parts);
-    }
+    public string ToDisplay() => Join(
+        ["Ctrl", "Shift", "Alt", "Super"],
+        Key is >= HotkeyKey.D0 and <= HotkeyKey.D9 ? ((char)('0' + (Key - HotkeyKey.D0))).ToString() : Key.ToString());
 
     /// <summary>The chord in the XDG shortcuts trigger syntax of the GlobalShortcuts portal, e.g. <c>CTRL+SHIFT+a</c>, <c>LOGO+Print</c>.</summary>
-    public string ToPortalTrigger()
-    {
-        if (Key == HotkeyKey.None)
-        {
-            return "";
-        }
-
-        var parts = new List<string>();
-        if (Modifiers.HasFlag(HotkeyModifiers.Control)) parts.Add("CTRL");
-        if (Modifiers.HasFlag(HotkeyModifiers.Shift)) parts.Add("SHIFT");
-        if (Modifiers.HasFlag(HotkeyModifiers.Alt)) parts.Add("ALT");
-        if (Modifiers.HasFlag(HotkeyModifiers.Super)) parts.Add("LOGO");
-        parts.Add(Key switch
+    public string ToPortalTrigger() => Join(
+        ["CTRL", "SHIFT", "ALT", "LOGO"],
+        Key switch
         {
             >= HotkeyKey.A and <= HotkeyKey.Z => ((char)('a' + (Key - HotkeyKey.A))).ToString(),
             >= HotkeyKey.D0 and <= HotkeyKey.D9 => ((char)('0' + (Key - HotkeyKey.D0))).ToString(),
@@ -123,7 +101,18 @@ public readonly record struct HotkeySpec(HotkeyKey Key, HotkeyModifiers Modifier
             HotkeyKey.NumpadEnter => "KP_Enter",
             _ => Key.ToString(),
         });
-        return string.Join('+', parts);
+
+    /// <summary>The modifiers' names (Control, Shift, Alt, Super order) and the key's, joined by '+'; "" for no key.</summary>
+    private string Join(string[] modifierNames, string keyName)
+    {
+        if (Key == HotkeyKey.None)
+        {
+            return "";
+        }
+
+        var modifiers = Modifiers;
+        HotkeyModifiers[] order = [HotkeyModifiers.Control, HotkeyModifiers.Shift, HotkeyModifiers.Alt, HotkeyModifiers.Super];
+        return string.Join('+', order.Select((flag, i) => modifiers.HasFlag(flag) ? modifierNames[i] : null).OfType<string>().Append(keyName));
     }
 
     private static bool TryParseKey(string name, out HotkeyKey key)
