@@ -141,21 +141,9 @@ public sealed class ClipFrogRun : IDisposable
     public bool WaitForTrace(string text, int timeoutMs = 20000) => WaitFor(() => Trace.Contains(text), timeoutMs);
 
     /// <summary>Names of the visible top-level windows on the display.</summary>
-    public IReadOnlyList<string> VisibleWindowNames()
-    {
-        var search = DesktopHost.Spawn("xdotool", ["search", "--onlyvisible", "--name", "."], new Dictionary<string, string> { ["DISPLAY"] = _host.Display });
-        var ids = search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        search.WaitForExit();
-        var names = new List<string>();
-        foreach (var id in ids)
-        {
-            var name = DesktopHost.Spawn("xdotool", ["getwindowname", id], new Dictionary<string, string> { ["DISPLAY"] = _host.Display });
-            names.Add(name.StandardOutput.ReadToEnd().Trim());
-            name.WaitForExit();
-        }
-
-        return names;
-    }
+    public IReadOnlyList<string> VisibleWindowNames() =>
+        DesktopInput.Xdotool(_host, "search", "--onlyvisible", "--name", ".").Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(id => DesktopInput.Xdotool(_host, "getwindowname", id)).ToList();
 
     public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
     {

@@ -113,7 +113,7 @@ public static partial class DesktopInput
         return (item, menu);
     }
 
-    private static string Gdbus(DesktopHost host, params string[] args)
+    public static string Gdbus(DesktopHost host, params string[] args)
     {
         var process = DesktopHost.Spawn("gdbus", args, new Dictionary<string, string> { ["DBUS_SESSION_BUS_ADDRESS"] = host.BusAddress });
         var output = process.StandardOutput.ReadToEnd();

@@ -90,7 +90,7 @@ public static class FfmpegCaptureArguments
             : $"-t {settings.MaxDurationSeconds} ";
     }
 
-    private static string Quote(string value)
+    internal static string Quote(string value)
     {
         var builder = new StringBuilder("\"");
         var backslashes = 0;

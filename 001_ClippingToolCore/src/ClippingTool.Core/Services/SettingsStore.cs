@@ -45,7 +45,8 @@ public static class SettingsStore
         File.Move(temp, SettingsPath, overwrite: true);
     }
 
-    internal static string XdgHome(string variable, string fallbackUnderHome)
+    /// <summary>The XDG base folder <paramref name="variable"/> names, else <paramref name="fallbackUnderHome"/> under HOME.</summary>
+    public static string XdgHome(string variable, string fallbackUnderHome)
     {
         var value = Environment.GetEnvironmentVariable(variable);
         if (!string.IsNullOrWhiteSpace(value) && Path.IsPathRooted(value))

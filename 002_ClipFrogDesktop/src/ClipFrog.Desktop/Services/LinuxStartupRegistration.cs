@@ -7,12 +7,8 @@ namespace ClipFrog.Desktop.Services;
 /// </summary>
 public static class LinuxStartupRegistration
 {
-    public static string EntryPath => Path.Combine(ConfigHome, "autostart", LinuxLauncher.DesktopFileName);
-
-    private static string ConfigHome =>
-        Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } config && Path.IsPathRooted(config)
-            ? config
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
+    public static string EntryPath =>
+        Path.Combine(SettingsStore.XdgHome("XDG_CONFIG_HOME", ".config"), "autostart", LinuxLauncher.DesktopFileName);
 
     public static bool IsEnabled() => File.Exists(EntryPath);
 
