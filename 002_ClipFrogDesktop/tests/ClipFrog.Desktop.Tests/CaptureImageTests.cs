@@ -59,8 +59,31 @@ public sealed class CaptureImageTests(DesktopHost host)
         Assert.DoesNotContain("frozen screen shown", run.Trace);
     }
 
-    /// <summary>A resident instance that frames the test region and copies or saves it by itself, over a patterned desktop.</summary>
-    private ClipFrogRun Resident(string action)
+    [Fact]
+    public void APenStrokeDrawnBeforeAnySwatchIsPickedIsSavedInTheRailsFirstColour()
+    {
+        using var run = Resident(null);
+        var reference = Path.Combine(run.Root, "reference.png");
+        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
+            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+        run.Run("--capture-image");
+        Assert.True(run.WaitForTrace("selection finished"), run.Trace);
+        Thread.Sleep(500);
+        // The tool rail stands right of the frame; Pen is its first button.
+        Tool(run, "xdotool", "mousemove", $"{X + W + 55}", $"{Y + 25}", "click", "1");
+        Tool(run, "xdotool", "mousemove", $"{X + 40}", $"{Y + 60}", "mousedown", "1", "mousemove", $"{X + 120}", $"{Y + 100}",
+            "mousemove", $"{X + 200}", $"{Y + 140}", "mouseup", "1", "key", "ctrl+s");
+
+        var downloads = Path.Combine(run.Home, "Downloads");
+        Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0), run.Trace);
+        var (frozen, saved) = (Rgb(run, reference), Rgb(run, Assert.Single(Directory.GetFiles(downloads))));
+        bool Red(byte[] rgb, int i) => rgb[3 * i] > 200 && rgb[3 * i + 1] < 100 && rgb[3 * i + 2] < 100;
+        var stroke = Enumerable.Range(0, saved.Length / 3).Count(i => Red(saved, i) && !Red(frozen, i));
+        Assert.True(stroke > 100, $"{stroke} pixels of the stroke's #EF4444 in the saved PNG.\n{run.Trace}");
+    }
+
+    /// <summary>A resident instance that frames the test region and copies or saves it by itself (or leaves that to the test), over a patterned desktop.</summary>
+    private ClipFrogRun Resident(string? action)
     {
         var run = new ClipFrogRun(host);
         var pattern = Path.Combine(run.Root, "pattern.png");
@@ -70,7 +93,7 @@ public sealed class CaptureImageTests(DesktopHost host)
         // A tray host, so no settings window opens over the frozen screen.
         run.UseTrayHost();
         run.Environment["CLIPFROG_SELECTION"] = $"{X},{Y},{W},{H}";
-        run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action;
+        run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action ?? "";
         run.StartResident("--tray");
         return run;
     }

@@ -25,7 +25,7 @@ public partial class AnnotationWindow : Window
     private ScreenRegion _region;
     private DipRect _frameDip;
     private AnnotationDrawTool _tool;
-    private Color _color;
+    private Color _color = Color.Parse("#EF4444");
     private Point _start;
     private bool _drawing;
     private bool _moving;
