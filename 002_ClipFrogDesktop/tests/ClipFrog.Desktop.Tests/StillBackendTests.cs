@@ -42,4 +42,18 @@ public sealed class StillBackendTests
         }, "could not freeze", cancel.Token));
         Assert.Equal(1, tried);
     }
+
+    [Fact]
+    public async Task CancelInThePortalDialogEndsTheCaptureWithoutTryingTheNextBackend()
+    {
+        var tried = new List<LinuxStillBackend>();
+        var cancelled = await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LinuxScreenCapture.FirstWorkingAsync<string>(
+            [LinuxStillBackend.Portal, LinuxStillBackend.GnomeScreenshot], backend =>
+            {
+                tried.Add(backend);
+                throw new PortalException("The Screenshot request was cancelled.", 1);
+            }, "could not freeze", CancellationToken.None));
+        Assert.IsType<PortalException>(cancelled.InnerException);
+        Assert.Equal([LinuxStillBackend.Portal], tried);
+    }
 }

@@ -61,6 +61,11 @@ public static class LinuxMotionRecorder
 
                 return;
             }
+            catch (PortalException ex) when (ex.Cancelled)
+            {
+                // Cancel in the screen-share chooser ends the capture; no other backend records.
+                throw new OperationCanceledException(ex.Message, ex);
+            }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 TestHooks.Trace($"record {backend} failed: {ex.Message}");

@@ -44,7 +44,7 @@ public static class LinuxScreenCapture
             cancellationToken);
     }
 
-    /// <summary>Tries each backend in order; a failure falls through to the next, none working throws <paramref name="failure"/>.</summary>
+    /// <summary>Tries each backend in order; a failure falls through to the next (a cancelled portal dialog ends the capture), none working throws <paramref name="failure"/>.</summary>
     internal static async Task<T> FirstWorkingAsync<T>(
         IEnumerable<LinuxStillBackend> order, Func<LinuxStillBackend, Task<T>> attempt, string failure, CancellationToken cancellationToken)
     {
@@ -54,6 +54,11 @@ public static class LinuxScreenCapture
             try
             {
                 return await attempt(backend);
+            }
+            catch (PortalException ex) when (ex.Cancelled)
+            {
+                // Cancel in the portal's dialog: no other backend grabs the screen the user declined to share.
+                throw new OperationCanceledException(ex.Message, ex);
             }
             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {

@@ -18,6 +18,8 @@ public sealed class LinuxShortcutManager : IDisposable
     private XdgPortal? _portal;
     private string? _session;
     private IDisposable? _watch;
+    private (string Image, string Motion) _chords;
+    private string? _outcome;
 
     /// <summary>Raised on the UI thread.</summary>
     public event Action? ImagePressed;
@@ -67,36 +69,50 @@ public sealed class LinuxShortcutManager : IDisposable
             : $"Already taken: {string.Join(", ", _x11.Taken)}. " + CapturePermissionCopy.Hotkey(session, Launcher);
     }
 
-    /// <summary>One portal session for the app's life; each apply binds the chords as preferred triggers.</summary>
+    /// <summary>
+    /// A portal session binds its shortcuts once: the chords already bound keep the live session and its outcome,
+    /// other chords close it and bind on a new one.
+    /// </summary>
     private async Task<string?> ApplyPortalAsync(AppSettings settings, LinuxDesktopSession session)
     {
         HotkeySpec.TryParse(settings.ImageHotkey, out var image);
         HotkeySpec.TryParse(settings.MotionHotkey, out var motion);
+        var chords = (Image: image.ToPortalTrigger(), Motion: motion.ToPortalTrigger());
+        if (_session != null && _chords == chords)
+        {
+            return _outcome;
+        }
+
+        _outcome = CapturePermissionCopy.Hotkey(session, Launcher);
         try
         {
             _portal ??= await XdgPortal.ConnectAsync();
-            if (_session == null)
+            _watch?.Dispose();
+            if (_session is { } old)
             {
-                var created = await _portal.CreateSessionAsync(PortalInterface, CancellationToken.None);
-                _watch = await _portal.WatchShortcutsAsync(created, OnActivated);
-                _session = created;
+                _session = null;
+                await _portal.CloseSessionAsync(old);
             }
 
+            var created = await _portal.CreateSessionAsync(PortalInterface, CancellationToken.None);
+            _watch = await _portal.WatchShortcutsAsync(created, OnActivated);
+            _session = created;
+            _chords = chords;
             var bound = await _portal.BindShortcutsAsync(
                 _session,
-                [(ImageId, "Capture image", image.ToPortalTrigger()), (MotionId, "Capture motion", motion.ToPortalTrigger())],
+                [(ImageId, "Capture image", chords.Image), (MotionId, "Capture motion", chords.Motion)],
                 CancellationToken.None);
             if (bound.ContainsKey(ImageId) && bound.ContainsKey(MotionId))
             {
-                return null;
+                _outcome = null;
             }
         }
         catch (Exception)
         {
-            // No portal, or it refused: the copy below says what still works.
+            // No portal, or it refused: the copy says what still works.
         }
 
-        return CapturePermissionCopy.Hotkey(session, Launcher);
+        return _outcome;
     }
 
     /// <summary>Runs on the bus connection's thread.</summary>
