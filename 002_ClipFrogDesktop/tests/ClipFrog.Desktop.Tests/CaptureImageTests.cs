@@ -13,9 +13,7 @@ public sealed class CaptureImageTests(DesktopHost host)
     public void SaveWritesExactlyTheFramedPixelsOfTheFrozenScreenToDownloads()
     {
         using var run = Resident("save");
-        var reference = Path.Combine(run.Root, "reference.png");
-        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
-            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+        var reference = GrabRegion(run);
 
         run.Run("--capture-image");
         var downloads = Path.Combine(run.Home, "Downloads");
@@ -63,9 +61,7 @@ public sealed class CaptureImageTests(DesktopHost host)
     public void APenStrokeDrawnBeforeAnySwatchIsPickedIsSavedInTheRailsFirstColour()
     {
         using var run = Resident(null);
-        var reference = Path.Combine(run.Root, "reference.png");
-        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
-            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+        var reference = GrabRegion(run);
         run.Run("--capture-image");
         Assert.True(run.WaitForTrace("selection finished"), run.Trace);
         Thread.Sleep(500);
@@ -96,6 +92,15 @@ public sealed class CaptureImageTests(DesktopHost host)
         run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action ?? "";
         run.StartResident("--tray");
         return run;
+    }
+
+    /// <summary>The test region of the display as it stands now, as a PNG.</summary>
+    private string GrabRegion(ClipFrogRun run)
+    {
+        var reference = Path.Combine(run.Root, "reference.png");
+        Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
+            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+        return reference;
     }
 
     /// <summary>Runs an X11 or FFmpeg tool on the test display and returns its standard output.</summary>
