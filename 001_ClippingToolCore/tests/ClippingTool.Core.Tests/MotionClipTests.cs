@@ -81,6 +81,22 @@ public sealed class MotionClipTests
     }
 
     [Fact]
+    public void ClipNamesCarryTheGregorianDateInAnyCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            // Thai dates count Buddhist-era years.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            Assert.Equal("20260304-050607", ClipFileNames.Timestamp(new DateTime(2026, 3, 4, 5, 6, 7)));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void HudTimerShowsTheLimitAndStopsAtIt()
     {
         Assert.Equal("0:07", RecordingHudText.FormatTimer(TimeSpan.FromSeconds(7.9), 0));

@@ -657,7 +657,7 @@ public partial class App : Application
         Directory.CreateDirectory(SettingsStore.ClipsDirectory);
         var rawPath = Path.Combine(
             SettingsStore.ClipsDirectory,
-            $"raw-{DateTime.Now:yyyyMMdd-HHmmss}.mp4");
+            $"raw-{ClipFileNames.Timestamp()}.mp4");
 
         _recordCts = new CancellationTokenSource();
         await Dispatcher.UIThread.InvokeAsync(() =>

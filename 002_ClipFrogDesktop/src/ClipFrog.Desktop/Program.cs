@@ -56,7 +56,9 @@ internal static class Program
         string? runningInstanceBuild = LinuxInstanceChannel.QueryBuild(1500); // Null when nothing answers; empty when an older build (no build line) answers; the build otherwise.
 
         // A newer build with something to do replaces an older resident instead of being handed the action. A resident that will not quit still receives the action.
-        if (runningInstanceBuild is not null && InstanceHandshake.ShouldReplace(runningInstanceBuild, AppVersion.Build, action))
+        // Without a display this copy could not take over (see below), so the resident stays and gets the action.
+        if (runningInstanceBuild is not null && InstanceHandshake.ShouldReplace(runningInstanceBuild, AppVersion.Build, action)
+            && !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DISPLAY")))
         {
             Console.Error.WriteLine($"ClipFrog {AppVersion.Build}: replacing the running instance ({(runningInstanceBuild.Length > 0 ? $"ClipFrog {runningInstanceBuild}" : "an older ClipFrog")}).");
 

@@ -58,24 +58,31 @@ public sealed class CaptureImageTests(DesktopHost host)
     }
 
     [Fact]
-    public void APenStrokeDrawnBeforeAnySwatchIsPickedIsSavedInTheRailsFirstColour()
+    public void APenStrokeDrawnBeforeAnySwatchIsPickedAndANoteAtTheFramesCornerAreSavedInTheRailsFirstColour()
     {
         using var run = Resident(null);
         var reference = GrabRegion(run);
         run.Run("--capture-image");
         Assert.True(run.WaitForTrace("selection finished"), run.Trace);
         Thread.Sleep(500);
-        // The tool rail stands right of the frame; Pen is its first button.
+        // The tool rail stands right of the frame; Pen is its first button, Text its fifth.
         Tool(run, "xdotool", "mousemove", $"{X + W + 55}", $"{Y + 25}", "click", "1");
         Tool(run, "xdotool", "mousemove", $"{X + 40}", $"{Y + 60}", "mousedown", "1", "mousemove", $"{X + 120}", $"{Y + 100}",
-            "mousemove", $"{X + 200}", $"{Y + 140}", "mouseup", "1", "key", "ctrl+s");
+            "mousemove", $"{X + 200}", $"{Y + 140}", "mouseup", "1");
+        Tool(run, "xdotool", "mousemove", $"{X + W + 55}", $"{Y + 177}", "click", "1", "sleep", "0.3",
+            "mousemove", $"{X + W - 10}", $"{Y + H - 10}", "click", "1", "sleep", "0.3", "type", "HELLO");
+        Tool(run, "xdotool", "key", "Return", "sleep", "0.3", "key", "ctrl+s");
 
         var downloads = Path.Combine(run.Home, "Downloads");
         Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0), run.Trace);
         var (frozen, saved) = (Rgb(run, reference), Rgb(run, Assert.Single(Directory.GetFiles(downloads))));
         bool Red(byte[] rgb, int i) => rgb[3 * i] > 200 && rgb[3 * i + 1] < 100 && rgb[3 * i + 2] < 100;
-        var stroke = Enumerable.Range(0, saved.Length / 3).Count(i => Red(saved, i) && !Red(frozen, i));
+        var marks = Enumerable.Range(0, saved.Length / 3).Where(i => Red(saved, i) && !Red(frozen, i)).ToList();
+        var stroke = marks.Count(i => i % W < W - 90);
         Assert.True(stroke > 100, $"{stroke} pixels of the stroke's #EF4444 in the saved PNG.\n{run.Trace}");
+        // The note is moved inside the frame, so the saved image holds it whole.
+        var note = marks.Count(i => i % W >= W - 90 && i / W >= H - 30);
+        Assert.True(note > 100, $"{note} pixels of the note's #EF4444 in the saved PNG's corner.\n{run.Trace}");
     }
 
     /// <summary>A resident instance that frames the test region and copies or saves it by itself (or leaves that to the test), over a patterned desktop.</summary>

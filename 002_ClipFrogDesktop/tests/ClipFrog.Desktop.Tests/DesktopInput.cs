@@ -19,7 +19,7 @@ public static partial class DesktopInput
         Xdotool(host, "search", "--onlyvisible", "--name", "^ClipFrog$").Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .FirstOrDefault(window => Geometry(host, window)["WIDTH"] >= 480);
 
-    private static Dictionary<string, int> Geometry(DesktopHost host, string window) =>
+    public static Dictionary<string, int> Geometry(DesktopHost host, string window) =>
         Xdotool(host, "getwindowgeometry", "--shell", window).Split('\n')
             .Select(line => line.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]));
 

@@ -38,8 +38,47 @@ public sealed class MotionCaptureTests(DesktopHost host)
         Assert.InRange(seconds, 1.5, 10);
     }
 
-    /// <summary>Settings for a 401 x 301 DIP frame recorded at 10 FPS and exported 320 wide; returns the save folder.</summary>
-    private static string Prepare(ClipFrogRun run, int maxSeconds, string output)
+    [Fact]
+    public void CtrlSWhileTheClipIsStillEncodingSavesNothing()
+    {
+        using var run = new ClipFrogRun(host);
+        // The whole display exported 1920 wide: an encode of some seconds.
+        var saved = Prepare(run, maxSeconds: 5, output: "gif", fps: 15, scaleWidth: 1920);
+        run.Environment["CLIPFROG_SELECTION"] = "0,0,1280,800";
+        run.Environment.Remove("CLIPFROG_EXPORT_ACTION");
+        run.Start("--capture-motion");
+
+        string? export = null;
+        Assert.True(ClipFrogRun.WaitFor(() => (export = ExportWindow()) is not null, 30000), run.Trace);
+        Thread.Sleep(500);
+        DesktopInput.Xdotool(host, "windowfocus", export!);
+        DesktopInput.Xdotool(host, "key", "ctrl+s");
+        Thread.Sleep(1500);
+        Assert.False(Directory.Exists(saved) && Directory.GetFiles(saved).Length > 0, "A clip still being encoded was saved.");
+    }
+
+    [Fact]
+    public void AtTwiceTheScaleTheHudOfAFullWidthRecordingStaysOnScreen()
+    {
+        using var run = new ClipFrogRun(host);
+        Prepare(run, maxSeconds: 0, output: "gif");
+        run.Environment["AVALONIA_GLOBAL_SCALE_FACTOR"] = "2";
+        run.Environment["CLIPFROG_SELECTION"] = "0,0,640,400";
+        run.Start("--capture-motion");
+        Assert.True(run.WaitForTrace("record X11Grab"), run.Trace);
+        Thread.Sleep(1000);
+
+        // The HUD is the short window titled ClipFrog (Settings may stand beside it).
+        var hud = DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "^ClipFrog$").Split('\n')
+            .Select(window => DesktopInput.Geometry(host, window)).Single(geometry => geometry["HEIGHT"] < 300);
+        Assert.InRange(hud["X"], 0, 1280 - hud["WIDTH"]);
+    }
+
+    private string? ExportWindow() =>
+        DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "Clip$").Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+
+    /// <summary>Settings for a 401 x 301 DIP frame recorded at 10 FPS and exported 320 wide (or as given); returns the save folder.</summary>
+    private static string Prepare(ClipFrogRun run, int maxSeconds, string output, int fps = 10, int scaleWidth = 320)
     {
         var saved = Path.Combine(run.Home, "saved");
         Directory.CreateDirectory(Path.Combine(run.ConfigHome, "ClipFrog"));
@@ -49,8 +88,8 @@ public sealed class MotionCaptureTests(DesktopHost host)
             {
                 MaxDurationSeconds = maxSeconds,
                 MotionOutput = output,
-                Fps = 10,
-                ScaleWidth = 320,
+                Fps = fps,
+                ScaleWidth = scaleWidth,
                 SaveFolder = saved,
                 CheckForUpdatesOnStartup = false,
             }));

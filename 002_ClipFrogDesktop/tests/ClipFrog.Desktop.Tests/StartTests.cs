@@ -128,7 +128,13 @@ public sealed class StartTests(DesktopHost host)
         var resident = run.StartResident();
         Assert.True(ClipFrogRun.WaitFor(() => DesktopInput.FindSettings(host) is not null));
 
-        // Save as loaded: every value comes back as it was.
+        // The image chord is read from the keys pressed in its box at the top, Enter among them.
+        Thread.Sleep(1000);
+        var top = DesktopInput.Geometry(host, DesktopInput.FindSettings(host)!);
+        DesktopInput.Xdotool(host, "mousemove", $"{top["X"] + 340}", $"{top["Y"] + 180}", "click", "1", "sleep", "0.3", "key", "ctrl+Return");
+        saved["ImageHotkey"] = "Ctrl+Enter";
+
+        // Save as loaded: every other value comes back as it was.
         DesktopInput.ClickSettings(host, Save);
         Assert.True(ClipFrogRun.WaitFor(() => DesktopInput.FindSettings(host) is null), "Save did not hide Settings.");
         var written = run.ReadSettings();

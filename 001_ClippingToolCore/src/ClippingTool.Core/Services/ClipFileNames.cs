@@ -19,5 +19,5 @@ public static class ClipFileNames
   }
 
   public static string Timestamp(DateTime? now = null) =>
-    (now ?? DateTime.Now).ToString("yyyyMMdd-HHmmss");
+    (now ?? DateTime.Now).ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
 }

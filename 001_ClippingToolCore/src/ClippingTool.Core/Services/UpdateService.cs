@@ -87,7 +87,8 @@ public static class UpdateService
         catch (Exception ex)
         {
             FfmpegService.TryDelete(temp);
-            if (ex is OperationCanceledException)
+            // HttpClient's own timeout is an OperationCanceledException too, but no cancel.
+            if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested)
             {
                 throw;
             }

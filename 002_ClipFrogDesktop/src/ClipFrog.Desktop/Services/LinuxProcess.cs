@@ -25,7 +25,7 @@ public static class LinuxProcess
 
         try
         {
-            foreach (var entry in Directory.GetFiles("/proc/self/fd"))
+            foreach (var entry in Directory.EnumerateFileSystemEntries("/proc/self/fd"))
             {
                 if (int.TryParse(Path.GetFileName(entry), out var fd) && fd > 2)
                 {

@@ -72,7 +72,9 @@ public static class LinuxScreenCapture
 
     private static async Task<FreezeCapture> GrabAsync(LinuxStillBackend backend, LinuxDesktopSession session, string? ffmpeg, CancellationToken cancellationToken)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"clipfrog-freeze-{Guid.NewGuid():N}.png");
+        // A folder only this user can read: the still shows the whole screen.
+        var folder = Directory.CreateTempSubdirectory("clipfrog-freeze-").FullName;
+        var path = Path.Combine(folder, "freeze.png");
         try
         {
             switch (backend)
@@ -105,6 +107,7 @@ public static class LinuxScreenCapture
         finally
         {
             FfmpegService.TryDelete(path);
+            Directory.Delete(folder, recursive: true);
         }
     }
 

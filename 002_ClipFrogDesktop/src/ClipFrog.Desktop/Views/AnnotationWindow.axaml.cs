@@ -581,6 +581,8 @@ public partial class AnnotationWindow : Window
         Canvas.SetLeft(_textHost, point.X);
         Canvas.SetTop(_textHost, point.Y);
         Stage.Children.Add(_textHost);
+        // Inside the frame, as a moved note is: the saved image is cut at the frame.
+        ApplyTextOrigin(point);
         _textHost.PointerPressed += OnTextEditorDown;
         _textHost.PointerMoved += OnTextEditorDrag;
         _textHost.PointerReleased += OnTextEditorUp;

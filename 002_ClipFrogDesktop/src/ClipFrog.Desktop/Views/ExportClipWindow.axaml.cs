@@ -115,10 +115,17 @@ public partial class ExportClipWindow : Window
     });
     if (picked is null)
       return;
-    await using var dest = await picked.OpenWriteAsync();
-    await using var src = File.OpenRead(path);
-    await src.CopyToAsync(dest);
-    ActionStatus.Text = "Saved " + picked.Name;
+    try
+    {
+      await using var dest = await picked.OpenWriteAsync();
+      await using var src = File.OpenRead(path);
+      await src.CopyToAsync(dest);
+      ActionStatus.Text = "Saved " + picked.Name;
+    }
+    catch (Exception ex)
+    {
+      ActionStatus.Text = "Could not save: " + ex.Message;
+    }
   }
 
   private async void OnResetTrim(object? sender, RoutedEventArgs e)
@@ -233,7 +240,7 @@ public partial class ExportClipWindow : Window
 
   private async Task RefreshPreviewAsync(CancellationToken cancellationToken)
   {
-    var still = Path.Combine(Path.GetTempPath(), "clipfrog-preview-" + _stamp + ".jpg");
+    var still = Path.Combine(SettingsStore.ClipsDirectory, "preview-" + _stamp + ".jpg");
     try
     {
       await _ffmpeg.ExtractStillAsync(_rawPath, still, _trim.StartSeconds, cancellationToken);
@@ -260,6 +267,7 @@ public partial class ExportClipWindow : Window
   private bool TryCurrentFile(out string path)
   {
     path = (IsGif ? _gifPath : _mp4Path) ?? "";
-    return !string.IsNullOrWhiteSpace(path) && File.Exists(path);
+    // The encode under way has truncated the file; its buttons are off until it is ready.
+    return CopyButton.IsEnabled && !string.IsNullOrWhiteSpace(path) && File.Exists(path);
   }
 }

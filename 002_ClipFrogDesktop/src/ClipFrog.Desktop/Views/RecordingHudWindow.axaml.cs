@@ -42,8 +42,10 @@ public partial class RecordingHudWindow : Window
     private void PositionNear(ScreenRegion region)
     {
         var display = LinuxDisplay.Virtual(this);
-        var x = Math.Clamp(region.PhysicalX + region.PhysicalWidth - 360, display.X + 16, display.X + display.Width - 360);
-        var y = Math.Clamp(region.PhysicalY - 64, display.Y + 16, display.Y + display.Height - 72);
+        // The HUD's size and margins are DIPs, the region and display pixels: scale as the overlay that framed the region did.
+        var scale = region.OverlayDip.Width > 0 ? region.PhysicalWidth / region.OverlayDip.Width : 1;
+        var x = Math.Clamp(region.PhysicalX + region.PhysicalWidth - (int)(360 * scale), display.X + (int)(16 * scale), display.X + display.Width - (int)(360 * scale));
+        var y = Math.Clamp(region.PhysicalY - (int)(64 * scale), display.Y + (int)(16 * scale), display.Y + display.Height - (int)(72 * scale));
         Position = new Avalonia.PixelPoint(x, y);
     }
 }

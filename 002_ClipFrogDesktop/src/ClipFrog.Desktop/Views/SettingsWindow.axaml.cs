@@ -94,7 +94,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
       return;
     }
 
-    var maxHeight = Math.Max(MinHeight, bounds.Height - 48);
+    var maxHeight = Math.Max(MinHeight, bounds.Height / Screens.Primary!.Scaling - 48);
     if (Height > maxHeight)
     {
       Height = maxHeight;
@@ -154,6 +154,12 @@ public partial class SettingsWindow : Avalonia.Controls.Window
     if (key is Key.Print or Key.PrintScreen)
     {
       return HotkeyKey.PrintScreen;
+    }
+
+    // Key.Enter is Key.Return, whose name HotkeyKey lacks.
+    if (key == Key.Enter)
+    {
+      return HotkeyKey.Enter;
     }
 
     return Enum.TryParse<HotkeyKey>(key.ToString(), out var parsed) ? parsed : HotkeyKey.None;
