@@ -39,6 +39,29 @@ public sealed class MotionCaptureTests(DesktopHost host)
     }
 
     [Fact]
+    public void QuitWhileRecordingStopsTheRecorderWithTheRawClipFinished()
+    {
+        using var run = new ClipFrogRun(host);
+        Prepare(run, maxSeconds: 0, output: "mp4");
+        run.Start("--capture-motion");
+        Assert.True(run.WaitForTrace("record X11Grab"), run.Trace);
+        Assert.True(ClipFrogRun.WaitFor(() => RawClips(run).Length == 1), "No raw recording was started.");
+        Thread.Sleep(2000);
+        Assert.Equal(0, run.Run("--quit").ExitCode);
+
+        bool Recording()
+        {
+            var pgrep = DesktopHost.Spawn("pgrep", ["-f", "x11grab.*" + run.DataHome], null);
+            pgrep.WaitForExit();
+            return pgrep.ExitCode == 0;
+        }
+
+        Assert.True(ClipFrogRun.WaitFor(() => !Recording(), 10000), "FFmpeg records on after ClipFrog quit.");
+        Assert.True(ClipTrimRange.TryParseDuration(Probe(Assert.Single(RawClips(run))), out var seconds));
+        Assert.InRange(seconds, 0.5, 10);
+    }
+
+    [Fact]
     public void CtrlSWhileTheClipIsStillEncodingSavesNothing()
     {
         using var run = new ClipFrogRun(host);

@@ -167,13 +167,29 @@ public static class LinuxMotionRecorder
     private static async Task RunRecorderAsync(Process process, Action stop, CancellationToken cancellationToken)
     {
         var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
+        // Asked at the cancel itself: on Quit the dispatcher ends before the catch below runs.
+        using var stopAtCancel = cancellationToken.Register(() =>
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    stop();
+                }
+            }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException)
+            {
+                // Its input is already closed: it is ending.
+            }
+        });
         try
         {
             await process.WaitForExitAsync(cancellationToken);
         }
         catch (OperationCanceledException)
         {
-            await StopAsync(process, stop);
+            // Already asked to finish: wait for it, or kill it.
+            await StopAsync(process, () => { });
             throw;
         }
 
