@@ -440,6 +440,11 @@ public partial class App : Application
             FreezeCapture? freeze = null;
             if (OverlaySelectPolicy.CaptureFreezeBeforeOverlay(mode))
             {
+                // X11 freezes with FFmpeg x11grab: offer the download the failure message names before it is needed.
+                if (!session.IsWayland && !_ffmpeg.IsReady && _ffmpeg.FindExisting() == null)
+                {
+                    await new FfmpegSetupWindow(_ffmpeg).ShowDialog<bool?>(RequireDialogOwner());
+                }
                 if (TestHooks.CaptureDelayMs > 0)
                 {
                     await Task.Delay(TestHooks.CaptureDelayMs, cancel);
@@ -489,7 +494,8 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            await MessageWindow.ShowAsync("ClipFrog", ex.Message);
+            // Not awaited: the cancel key and the busy state are let go while the message is read.
+            _ = MessageWindow.ShowAsync("ClipFrog", ex.Message);
         }
         finally
         {

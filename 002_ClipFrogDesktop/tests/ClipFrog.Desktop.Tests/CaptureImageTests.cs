@@ -16,9 +16,7 @@ public sealed class CaptureImageTests(DesktopHost host)
         var reference = GrabRegion(run);
 
         run.Run("--capture-image");
-        var downloads = Path.Combine(run.Home, "Downloads");
-        Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0), run.Trace);
-        var saved = Assert.Single(Directory.GetFiles(downloads));
+        var saved = SavedPng(run);
         Assert.Matches(@"^ClipFrog-\d{8}-\d{6}\.png$", Path.GetFileName(saved));
         Assert.Equal((W, H), PngSize(saved));
         Assert.Equal(Rgb(run, reference), Rgb(run, saved));
@@ -73,9 +71,7 @@ public sealed class CaptureImageTests(DesktopHost host)
             "mousemove", $"{X + W - 10}", $"{Y + H - 10}", "click", "1", "sleep", "0.3", "type", "HELLO");
         Tool(run, "xdotool", "key", "Return", "sleep", "0.3", "key", "ctrl+s");
 
-        var downloads = Path.Combine(run.Home, "Downloads");
-        Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0), run.Trace);
-        var (frozen, saved) = (Rgb(run, reference), Rgb(run, Assert.Single(Directory.GetFiles(downloads))));
+        var (frozen, saved) = (Rgb(run, reference), Rgb(run, SavedPng(run)));
         bool Red(byte[] rgb, int i) => rgb[3 * i] > 200 && rgb[3 * i + 1] < 100 && rgb[3 * i + 2] < 100;
         var marks = Enumerable.Range(0, saved.Length / 3).Where(i => Red(saved, i) && !Red(frozen, i)).ToList();
         var stroke = marks.Count(i => i % W < W - 90);
@@ -83,6 +79,34 @@ public sealed class CaptureImageTests(DesktopHost host)
         // The note is moved inside the frame, so the saved image holds it whole.
         var note = marks.Count(i => i % W >= W - 90 && i / W >= H - 30);
         Assert.True(note > 100, $"{note} pixels of the note's #EF4444 in the saved PNG's corner.\n{run.Trace}");
+    }
+
+    [Fact]
+    public void OnX11WithoutFfmpegItsDownloadIsOfferedBeforeTheFreezeAndAFailureLetsEscGoAtOnce()
+    {
+        // ClipFrog's PATH has no FFmpeg; the download site has none either, at first.
+        using var run = new ClipFrogRun(host);
+        var site = Path.Combine(run.Root, "site");
+        Directory.CreateDirectory(Path.Combine(site, "ffmpeg", "linux-x64"));
+        run.ServeDownloads(site);
+        run.Environment["PATH"] = "/nonexistent";
+        run.UseTrayHost();
+        run.Environment["CLIPFROG_SELECTION"] = $"{X},{Y},{W},{H}";
+        run.Environment["CLIPFROG_ANNOTATE_ACTION"] = "save";
+        run.StartResident("--tray");
+
+        string Setup() => DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "FFmpeg$");
+        run.Run("--capture-image");
+        Assert.True(ClipFrogRun.WaitFor(() => Setup() != ""), "No FFmpeg download was offered.\n" + run.Trace);
+        DesktopInput.RequestClose(host, Setup());
+        // The freeze then fails; the cancel key is let go while its message is still shown.
+        Assert.True(run.WaitForTrace("still backend Portal failed"), run.Trace);
+        Assert.True(run.WaitForTrace("cancel-key released", 5000), run.Trace);
+
+        File.Copy(Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v ffmpeg")).Trim(), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
+        run.Run("--capture-image");
+        SavedPng(run);
+        Assert.True(File.Exists(Path.Combine(run.DataHome, "ClipFrog", "ffmpeg", "ffmpeg")));
     }
 
     /// <summary>A resident instance that frames the test region and copies or saves it by itself (or leaves that to the test), over a patterned desktop.</summary>
@@ -99,6 +123,27 @@ public sealed class CaptureImageTests(DesktopHost host)
         run.Environment["CLIPFROG_ANNOTATE_ACTION"] = action ?? "";
         run.StartResident("--tray");
         return run;
+    }
+
+    /// <summary>The one PNG saved to Downloads, once ClipFrog has finished writing it.</summary>
+    private static string SavedPng(ClipFrogRun run)
+    {
+        var downloads = Path.Combine(run.Home, "Downloads");
+        Assert.True(ClipFrogRun.WaitFor(() => Directory.Exists(downloads) && Directory.GetFiles(downloads).Length > 0, 40000), run.Trace);
+        var saved = Assert.Single(Directory.GetFiles(downloads));
+        Assert.True(ClipFrogRun.WaitFor(() =>
+        {
+            try
+            {
+                using var written = File.OpenRead(saved);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }), "The saved PNG stays open.");
+        return saved;
     }
 
     /// <summary>The test region of the display as it stands now, as a PNG.</summary>

@@ -128,11 +128,12 @@ public sealed class StartTests(DesktopHost host)
         var resident = run.StartResident();
         Assert.True(ClipFrogRun.WaitFor(() => DesktopInput.FindSettings(host) is not null));
 
-        // The image chord is read from the keys pressed in its box at the top, Enter among them.
+        // Chords are read from the keys pressed in their boxes at the top, Enter and the text box's own Ctrl+Z among them.
         Thread.Sleep(1000);
         var top = DesktopInput.Geometry(host, DesktopInput.FindSettings(host)!);
         DesktopInput.Xdotool(host, "mousemove", $"{top["X"] + 340}", $"{top["Y"] + 180}", "click", "1", "sleep", "0.3", "key", "ctrl+Return");
-        saved["ImageHotkey"] = "Ctrl+Enter";
+        DesktopInput.Xdotool(host, "mousemove", $"{top["X"] + 340}", $"{top["Y"] + 220}", "click", "1", "sleep", "0.3", "key", "ctrl+shift+1", "ctrl+z");
+        (saved["ImageHotkey"], saved["MotionHotkey"]) = ("Ctrl+Enter", "Ctrl+Z");
 
         // Save as loaded: every other value comes back as it was.
         DesktopInput.ClickSettings(host, Save);

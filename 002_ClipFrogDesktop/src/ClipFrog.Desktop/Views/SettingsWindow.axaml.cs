@@ -15,6 +15,9 @@ public partial class SettingsWindow : Avalonia.Controls.Window
   public SettingsWindow()
   {
     InitializeComponent();
+    // Ahead of the text box, whose own Ctrl+Z, Ctrl+A, Ctrl+C… would otherwise never reach the recorder.
+    ImageHotkeyBox.AddHandler(KeyDownEvent, OnImageHotkey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+    MotionHotkeyBox.AddHandler(KeyDownEvent, OnMotionHotkey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     Closing += (_, e) =>
     {
       if (_forceClose)
