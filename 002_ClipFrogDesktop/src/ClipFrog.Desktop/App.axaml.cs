@@ -450,7 +450,7 @@ public partial class App : Application
                     await Task.Delay(TestHooks.CaptureDelayMs, cancel);
                 }
                 freeze = await LinuxScreenCapture.CaptureVirtualScreenAsync(
-                    session, cancel, _ffmpeg.CurrentPath);
+                    session, cancel, _ffmpeg.CurrentPath, LinuxDisplay.Virtual(RequireDialogOwner()));
                 TestHooks.Trace($"capture pixels {freeze.PixelWidth}x{freeze.PixelHeight}");
                 if (cancel.IsCancellationRequested)
                 {

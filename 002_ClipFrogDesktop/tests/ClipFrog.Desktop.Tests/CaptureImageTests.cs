@@ -10,16 +10,25 @@ public sealed class CaptureImageTests(DesktopHost host)
     private const int X = 131, Y = 93, W = 333, H = 211;
 
     [Fact]
-    public void SaveWritesExactlyTheFramedPixelsOfTheFrozenScreenToDownloads()
+    public void SaveWritesExactlyTheFramedPixelsOfTheFrozenScreenToDownloadsWithTheRootsLeftHalfOnNoMonitor()
     {
-        using var run = Resident("save");
-        var reference = GrabRegion(run);
+        // As after switching a left-hand output off: the one monitor lies right of the root window's origin.
+        DesktopHost.Spawn("xrandr", ["--setmonitor", "R", "640/169x800/211+640+0", "screen"], new Dictionary<string, string> { ["DISPLAY"] = host.Display }).WaitForExit();
+        try
+        {
+            using var run = Resident("save");
+            var reference = GrabRegion(run, 640);
 
-        run.Run("--capture-image");
-        var saved = SavedPng(run);
-        Assert.Matches(@"^ClipFrog-\d{8}-\d{6}\.png$", Path.GetFileName(saved));
-        Assert.Equal((W, H), PngSize(saved));
-        Assert.Equal(Rgb(run, reference), Rgb(run, saved));
+            run.Run("--capture-image");
+            var saved = SavedPng(run);
+            Assert.Matches(@"^ClipFrog-\d{8}-\d{6}\.png$", Path.GetFileName(saved));
+            Assert.Equal((W, H), PngSize(saved));
+            Assert.Equal(Rgb(run, reference), Rgb(run, saved));
+        }
+        finally
+        {
+            DesktopHost.Spawn("xrandr", ["--delmonitor", "R"], new Dictionary<string, string> { ["DISPLAY"] = host.Display }).WaitForExit();
+        }
     }
 
     [Fact]
@@ -146,12 +155,12 @@ public sealed class CaptureImageTests(DesktopHost host)
         return saved;
     }
 
-    /// <summary>The test region of the display as it stands now, as a PNG.</summary>
-    private string GrabRegion(ClipFrogRun run)
+    /// <summary>The test region of the display (of the monitor at <paramref name="monitorLeft"/>) as it stands now, as a PNG.</summary>
+    private string GrabRegion(ClipFrogRun run, int monitorLeft = 0)
     {
         var reference = Path.Combine(run.Root, "reference.png");
         Tool(run, "ffmpeg", "-loglevel", "error", "-f", "x11grab", "-draw_mouse", "0", "-video_size", $"{W}x{H}",
-            "-i", $"{host.Display}+{X},{Y}", "-frames:v", "1", reference);
+            "-i", $"{host.Display}+{X + monitorLeft},{Y}", "-frames:v", "1", reference);
         return reference;
     }
 

@@ -91,9 +91,9 @@ public sealed class MotionCaptureTests(DesktopHost host)
         Assert.True(run.WaitForTrace("record X11Grab"), run.Trace);
         Thread.Sleep(1000);
 
-        // The HUD is the short window titled ClipFrog (Settings may stand beside it).
+        // The HUD is the short window titled ClipFrog (Settings and the tiny dialog owner may stand beside it).
         var hud = DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "^ClipFrog$").Split('\n')
-            .Select(window => DesktopInput.Geometry(host, window)).Single(geometry => geometry["HEIGHT"] < 300);
+            .Select(window => DesktopInput.Geometry(host, window)).Single(geometry => geometry["HEIGHT"] is > 10 and < 300);
         Assert.InRange(hud["X"], 0, 1280 - hud["WIDTH"]);
     }
 

@@ -28,7 +28,8 @@ public sealed class FreezeCapture
 /// <summary>Freezes the whole virtual screen with the first still backend of <c>LinuxCapturePlan</c> that works.</summary>
 public static class LinuxScreenCapture
 {
-    public static Task<FreezeCapture> CaptureVirtualScreenAsync(LinuxDesktopSession session, CancellationToken cancellationToken, string? ffmpegPath)
+    /// <remarks><paramref name="area"/> is the union of the monitors in pixels: x11grab takes just it, not the root window's unused rest.</remarks>
+    public static Task<FreezeCapture> CaptureVirtualScreenAsync(LinuxDesktopSession session, CancellationToken cancellationToken, string? ffmpegPath, Avalonia.PixelRect area)
     {
         var ffmpeg = File.Exists(ffmpegPath) ? ffmpegPath : LinuxProcess.FindCommand("ffmpeg");
         var tools = new LinuxToolAvailability(
@@ -39,7 +40,7 @@ public static class LinuxScreenCapture
             PortalBus: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS")));
         return FirstWorkingAsync(
             LinuxCapturePlan.StillOrder(session, tools),
-            backend => GrabAsync(backend, session, ffmpeg, cancellationToken),
+            backend => GrabAsync(backend, session, ffmpeg, area, cancellationToken),
             CapturePermissionCopy.Still(session),
             cancellationToken);
     }
@@ -70,18 +71,20 @@ public static class LinuxScreenCapture
         throw new InvalidOperationException(failure);
     }
 
-    private static async Task<FreezeCapture> GrabAsync(LinuxStillBackend backend, LinuxDesktopSession session, string? ffmpeg, CancellationToken cancellationToken)
+    private static async Task<FreezeCapture> GrabAsync(LinuxStillBackend backend, LinuxDesktopSession session, string? ffmpeg, Avalonia.PixelRect area, CancellationToken cancellationToken)
     {
         // A folder only this user can read: the still shows the whole screen.
         var folder = Directory.CreateTempSubdirectory("clipfrog-freeze-").FullName;
         var path = Path.Combine(folder, "freeze.png");
+        var origin = default(Avalonia.PixelPoint);
         try
         {
             switch (backend)
             {
                 case LinuxStillBackend.X11Grab:
                     await RunAsync(ffmpeg!, cancellationToken, "-loglevel", "error", "-y", "-f", "x11grab", "-draw_mouse", "0",
-                        "-i", session.X11Display!, "-frames:v", "1", path);
+                        "-video_size", $"{area.Width}x{area.Height}", "-i", $"{session.X11Display}+{area.X},{area.Y}", "-frames:v", "1", path);
+                    origin = new Avalonia.PixelPoint(area.X, area.Y);
                     break;
                 case LinuxStillBackend.Grim:
                     await RunAsync("grim", cancellationToken, path);
@@ -102,7 +105,7 @@ public static class LinuxScreenCapture
 
             TestHooks.Trace($"still backend {backend}");
             await using var stream = File.OpenRead(path);
-            return new FreezeCapture(new Bitmap(stream), 0, 0);
+            return new FreezeCapture(new Bitmap(stream), origin.X, origin.Y);
         }
         finally
         {
