@@ -25,7 +25,7 @@ public sealed class UpdateTests(DesktopHost host)
     public void StartupCheckInstallsAtOnceOrPromptsAsSettingsSay()
     {
         using var run = new ClipFrogRun(host);
-        var (_, marker, _) = NewerAppImage(run, """{"AutoInstallUpdates": true}""");
+        var (appImage, marker, _) = NewerAppImage(run, """{"AutoInstallUpdates": true}""");
         var app = run.Start("--tray");
         Assert.True(ClipFrogRun.WaitFor(() => File.Exists(marker)), "The update was not installed.");
         Assert.True(app.WaitForExit(20000), "The old instance did not quit.");
@@ -34,6 +34,17 @@ public sealed class UpdateTests(DesktopHost host)
         File.WriteAllText(Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"), """{"AutoInstallUpdates": true, "ShowUpdatePopup": true}""");
         run.Start("--tray");
         Assert.True(ClipFrogRun.WaitFor(() => run.VisibleWindowNames().Contains("ClipFrog update")), "No Update / Later prompt.");
+
+        // Over a capture in progress the install is asked for, not done at once.
+        Assert.Equal(0, run.Run("--quit").ExitCode);
+        File.Delete(marker);
+        run.Environment["APPIMAGE"] = appImage;
+        run.Environment["CLIPFROG_SELECTION"] = "100,100,401,301";
+        File.WriteAllText(Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"), """{"AutoInstallUpdates": true}""");
+        app = run.Start("--capture-image");
+        Assert.True(run.WaitForTrace("selection finished"), run.Trace);
+        Assert.True(ClipFrogRun.WaitFor(() => run.VisibleWindowNames().Contains("ClipFrog update")), "No Update / Later prompt over the capture.");
+        Assert.False(File.Exists(marker) || app.HasExited, "The update quit over the capture.");
     }
 
     /// <summary>A feed offering 99.0.0 whose AppImage touches a marker; the program runs from an older AppImage.</summary>
