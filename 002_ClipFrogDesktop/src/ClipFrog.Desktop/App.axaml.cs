@@ -903,8 +903,8 @@ public partial class App : Application
             autoInstall: Settings.AutoInstallUpdates,
             showPopupWhenNotAuto: Settings.ShowUpdatePopup,
             quietInstallSupported: StartupUpdatePolicy.QuietInstallSupported);
-        // Installing quits this copy: over a capture, recording or export in progress, ask first.
-        if (action == StartupUpdateAction.AutoInstall && (_busy || _annotation != null || _export != null || _recordCts != null))
+        // Installing quits this copy: over a capture in progress (recording and export included), ask first.
+        if (action == StartupUpdateAction.AutoInstall && (_busy || _annotation != null))
         {
             action = StartupUpdateAction.Prompt;
         }

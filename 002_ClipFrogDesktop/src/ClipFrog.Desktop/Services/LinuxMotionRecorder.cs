@@ -168,20 +168,7 @@ public static class LinuxMotionRecorder
     {
         var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
         // Asked at the cancel itself: on Quit the dispatcher ends before the catch below runs.
-        using var stopAtCancel = cancellationToken.Register(() =>
-        {
-            try
-            {
-                if (!process.HasExited)
-                {
-                    stop();
-                }
-            }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException)
-            {
-                // Its input is already closed: it is ending.
-            }
-        });
+        using var stopAtCancel = cancellationToken.Register(() => AskToStop(process, stop));
         try
         {
             await process.WaitForExitAsync(cancellationToken);
@@ -203,18 +190,9 @@ public static class LinuxMotionRecorder
     /// <summary>Asks a recorder to finish; kills it when it has not ended within a few seconds.</summary>
     private static async Task StopAsync(Process process, Action stop)
     {
-        try
+        if (!AskToStop(process, stop))
         {
-            if (process.HasExited)
-            {
-                return;
-            }
-
-            stop();
-        }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException)
-        {
-            // Its input is already closed: it is ending.
+            return;
         }
 
         using var grace = new CancellationTokenSource(TimeSpan.FromSeconds(5));
@@ -227,6 +205,26 @@ public static class LinuxMotionRecorder
             process.Kill(entireProcessTree: true);
             await process.WaitForExitAsync(CancellationToken.None);
         }
+    }
+
+    /// <summary>Calls <paramref name="stop"/> unless the recorder has ended; false when it had.</summary>
+    private static bool AskToStop(Process process, Action stop)
+    {
+        try
+        {
+            if (process.HasExited)
+            {
+                return false;
+            }
+
+            stop();
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException)
+        {
+            // Its input is already closed: it is ending.
+        }
+
+        return true;
     }
 
     private static Process Start(string command, string arguments, bool output = false) =>
