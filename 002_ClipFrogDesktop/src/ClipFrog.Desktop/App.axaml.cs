@@ -440,17 +440,25 @@ public partial class App : Application
             FreezeCapture? freeze = null;
             if (OverlaySelectPolicy.CaptureFreezeBeforeOverlay(mode))
             {
-                // X11 freezes with FFmpeg x11grab: offer the download the failure message names before it is needed.
-                if (!session.IsWayland && !_ffmpeg.IsReady && _ffmpeg.FindExisting() == null)
-                {
-                    await new FfmpegSetupWindow(_ffmpeg).ShowDialog<bool?>(RequireDialogOwner());
-                }
                 if (TestHooks.CaptureDelayMs > 0)
                 {
                     await Task.Delay(TestHooks.CaptureDelayMs, cancel);
                 }
-                freeze = await LinuxScreenCapture.CaptureVirtualScreenAsync(
+                Task<FreezeCapture> Freeze() => LinuxScreenCapture.CaptureVirtualScreenAsync(
                     session, cancel, _ffmpeg.CurrentPath, LinuxDisplay.Virtual(RequireDialogOwner()));
+                try
+                {
+                    freeze = await Freeze();
+                }
+                catch (InvalidOperationException) when (!session.IsWayland && !_ffmpeg.IsReady && _ffmpeg.FindExisting() == null)
+                {
+                    // No other X11 still backend worked: offer the download the failure message names, then freeze with it.
+                    if (await new FfmpegSetupWindow(_ffmpeg).ShowDialog<bool?>(RequireDialogOwner()) != true)
+                    {
+                        throw;
+                    }
+                    freeze = await Freeze();
+                }
                 TestHooks.Trace($"capture pixels {freeze.PixelWidth}x{freeze.PixelHeight}");
                 if (cancel.IsCancellationRequested)
                 {

@@ -118,6 +118,36 @@ public sealed class CaptureImageTests(DesktopHost host)
         Assert.True(File.Exists(Path.Combine(run.DataHome, "ClipFrog", "ffmpeg", "ffmpeg")));
     }
 
+    [Fact]
+    public void OnGnomeWithoutFfmpegGnomeScreenshotFreezesAndOnlyAFramedMotionDownloadsFfmpeg()
+    {
+        // gnome-screenshot is the only tool on ClipFrog's PATH; the download site serves FFmpeg.
+        using var run = new ClipFrogRun(host);
+        var site = Path.Combine(run.Root, "site");
+        Directory.CreateDirectory(Path.Combine(site, "ffmpeg", "linux-x64"));
+        File.Copy(Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v ffmpeg")).Trim(), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
+        run.ServeDownloads(site);
+        var tools = Directory.CreateDirectory(Path.Combine(run.Root, "bin")).FullName;
+        File.CreateSymbolicLink(Path.Combine(tools, "gnome-screenshot"), Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v gnome-screenshot")).Trim());
+        run.Environment["PATH"] = tools;
+        run.Environment["XDG_CURRENT_DESKTOP"] = "GNOME";
+        run.UseTrayHost();
+        run.Environment["CLIPFROG_SELECTION"] = $"{X},{Y},{W},{H}";
+        run.Environment["CLIPFROG_ANNOTATE_ACTION"] = "save";
+        run.StartResident("--tray");
+
+        run.Run("--capture-image");
+        SavedPng(run);
+        var downloaded = Path.Combine(run.DataHome, "ClipFrog", "ffmpeg", "ffmpeg");
+        Assert.False(File.Exists(downloaded), "FFmpeg was downloaded for an image.\n" + run.Trace);
+
+        // The motion capture freezes with gnome-screenshot too, and fetches FFmpeg once framed, to record with it.
+        run.Run("--capture-motion");
+        Assert.True(run.WaitForTrace("record X11Grab", 40000), run.Trace);
+        Assert.Equal(2, run.Trace.Split("still backend GnomeScreenshot\n").Length - 1);
+        Assert.True(File.Exists(downloaded));
+    }
+
     /// <summary>A resident instance that frames the test region and copies or saves it by itself (or leaves that to the test), over a patterned desktop.</summary>
     private ClipFrogRun Resident(string? action)
     {
