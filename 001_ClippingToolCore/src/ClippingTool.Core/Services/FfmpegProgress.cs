@@ -1,5 +1,3 @@
-using System.Net.Http;
-
 namespace ClippingTool.Services;
 
 public readonly record struct FfmpegProgress(
