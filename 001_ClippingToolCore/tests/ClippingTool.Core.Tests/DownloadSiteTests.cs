@@ -74,7 +74,7 @@ public sealed class DownloadSiteTests : IDisposable
         Environment.SetEnvironmentVariable("APPIMAGE", appImage);
         var reports = new List<UpdateDownloadProgress>();
 
-        var path = await UpdateService.DownloadSetupAsync(
+        var path = await UpdateService.DownloadAppImageAsync(
             new UpdateFeed("99.1.0", "", "ClipFrog-x86_64.AppImage"), new Sync<UpdateDownloadProgress>(reports.Add), CancellationToken.None);
 
         Assert.Equal(appImage, path);

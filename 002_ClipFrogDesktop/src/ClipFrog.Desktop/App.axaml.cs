@@ -33,7 +33,7 @@ public partial class App : Application
     private bool _isQuitting;
     private bool _busy;
 
-    private IReadOnlyList<(int X, int Y, int W, int H)> _lastMonitors =
+    private IReadOnlyList<(int X, int Y, int Width, int Height)> _lastMonitors =
         Array.Empty<(int, int, int, int)>();
 
     private LinuxCancelKeyGrab? _cancelKey;

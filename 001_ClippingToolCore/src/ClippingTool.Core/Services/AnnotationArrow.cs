@@ -8,11 +8,11 @@ public static class AnnotationArrow
     public const double HeadLength = 18;
     public const double HeadHalfAngle = Math.PI / 7;
 
-    public static void Head(DipPoint start, DipPoint end, out DipPoint tipA, out DipPoint tipB, out DipPoint pointEnd)
+    public static void Head(DipPoint start, DipPoint end, out DipPoint barbA, out DipPoint barbB, out DipPoint tip)
     {
-        pointEnd = end;
+        tip = end;
         var angle = Math.Atan2(end.Y - start.Y, end.X - start.X);
-        tipA = new DipPoint(end.X - HeadLength * Math.Cos(angle - HeadHalfAngle), end.Y - HeadLength * Math.Sin(angle - HeadHalfAngle));
-        tipB = new DipPoint(end.X - HeadLength * Math.Cos(angle + HeadHalfAngle), end.Y - HeadLength * Math.Sin(angle + HeadHalfAngle));
+        barbA = new DipPoint(end.X - HeadLength * Math.Cos(angle - HeadHalfAngle), end.Y - HeadLength * Math.Sin(angle - HeadHalfAngle));
+        barbB = new DipPoint(end.X - HeadLength * Math.Cos(angle + HeadHalfAngle), end.Y - HeadLength * Math.Sin(angle + HeadHalfAngle));
     }
 }

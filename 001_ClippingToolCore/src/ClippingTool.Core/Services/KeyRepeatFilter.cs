@@ -27,13 +27,13 @@ public sealed class KeyRepeatFilter
     /// <summary>Record a key press; <c>true</c> when it is not a repeat.</summary>
     public bool Press(uint keycode, long timeMs)
     {
-        bool stale = _down.TryGetValue(keycode, out long downAt) && timeMs - downAt >= 0 && timeMs - downAt < StaleAfterMs;
-        bool repeat = !stale
+        bool held = _down.TryGetValue(keycode, out long downAt) && timeMs - downAt >= 0 && timeMs - downAt < StaleAfterMs;
+        bool repeat = !held
             && _released.TryGetValue(keycode, out var releasedAt)
             && timeMs - releasedAt >= 0 && timeMs - releasedAt <= RepeatPairMs;
         _released.Remove(keycode);
         _down[keycode] = timeMs;
-        return !stale && !repeat;
+        return !held && !repeat;
     }
 
     /// <summary>Record a key release.</summary>

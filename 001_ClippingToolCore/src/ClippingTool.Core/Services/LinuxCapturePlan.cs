@@ -124,11 +124,11 @@ public static class LinuxCapturePlan
             long top = Math.Max(region.PhysicalY, monitor.Y);
             long right = Math.Min(region.PhysicalX + region.PhysicalWidth, monitor.X + monitor.Width);
             long bottom = Math.Min(region.PhysicalY + region.PhysicalHeight, monitor.Y + monitor.Height);
-            long area = right - left;
+            long width = right - left;
             long height = bottom - top;
-            if (area > 0 && height > 0 && area * height > bestArea)
+            if (width > 0 && height > 0 && width * height > bestArea)
             {
-                bestArea = area * height;
+                bestArea = width * height;
                 best = i;
             }
         }

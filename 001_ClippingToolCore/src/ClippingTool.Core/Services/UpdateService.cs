@@ -38,7 +38,7 @@ public static class UpdateService
     }
 
     /// <summary>Downloads the feed's AppImage over the one this process runs from and returns its path.</summary>
-    public static async Task<string> DownloadSetupAsync(UpdateFeed feed, IProgress<UpdateDownloadProgress> progress, CancellationToken cancellationToken)
+    public static async Task<string> DownloadAppImageAsync(UpdateFeed feed, IProgress<UpdateDownloadProgress> progress, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(feed);
         var appImage = CurrentLinuxAppImage ?? throw new InvalidOperationException("This copy of ClipFrog is not an AppImage.");

@@ -19,7 +19,7 @@ public static class LinuxMotionRecorder
     /// </summary>
     public static async Task RecordAsync(
         ScreenRegion region,
-        IReadOnlyList<(int X, int Y, int W, int H)> monitors,
+        IReadOnlyList<(int X, int Y, int Width, int Height)> monitors,
         AppSettings settings,
         string rawPath,
         FfmpegService ffmpeg,
@@ -79,7 +79,7 @@ public static class LinuxMotionRecorder
     /// <summary>The ScreenCast portal shares a monitor; GStreamer reads its PipeWire node and FFmpeg crops the region from it.</summary>
     private static async Task RecordPortalAsync(
         ScreenRegion region,
-        IReadOnlyList<(int X, int Y, int W, int H)> monitors,
+        IReadOnlyList<(int X, int Y, int Width, int Height)> monitors,
         AppSettings settings,
         string rawPath,
         string ffmpegPath,
@@ -117,7 +117,7 @@ public static class LinuxMotionRecorder
             }
 
             var monitor = monitors[index];
-            var crop = LinuxCapturePlan.CropWithin(region, monitor.X, monitor.Y, monitor.W, monitor.H);
+            var crop = LinuxCapturePlan.CropWithin(region, monitor.X, monitor.Y, monitor.Width, monitor.Height);
             using var remote = await portal.OpenPipeWireRemoteAsync(handle);
             var fd = -1;
             if (remote is not null)

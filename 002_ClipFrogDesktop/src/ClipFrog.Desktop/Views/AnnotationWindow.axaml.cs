@@ -132,8 +132,8 @@ public partial class AnnotationWindow : Window
         {
             if (IsVisible && !LinuxDisplay.CoversVirtualScreen(this))
             {
-                var virtual_ = LinuxDisplay.Virtual(this);
-                Position = new Avalonia.PixelPoint(virtual_.X, virtual_.Y);
+                var virtualScreen = LinuxDisplay.Virtual(this);
+                Position = new Avalonia.PixelPoint(virtualScreen.X, virtualScreen.Y);
             }
         }, TimeSpan.FromMilliseconds(250));
         // A surface the compositor will not make cover the desktop is closed
@@ -1029,8 +1029,8 @@ public partial class AnnotationWindow : Window
 
     private static Points ArrowHeadPoints(Point start, Point end)
     {
-        AnnotationArrow.Head(start.ToDip(), end.ToDip(), out var tipA, out var tipB, out var pointEnd);
-        return [tipA.ToAv(), tipB.ToAv(), pointEnd.ToAv()];
+        AnnotationArrow.Head(start.ToDip(), end.ToDip(), out var barbA, out var barbB, out var tip);
+        return [barbA.ToAv(), barbB.ToAv(), tip.ToAv()];
     }
 
     private static HotkeyKey MapHotkey(Key key) => key == Key.Enter ? HotkeyKey.Enter : HotkeyKey.None;

@@ -54,8 +54,8 @@ public partial class OverlayWindow : Window
                 if (!IsVisible) return;
                 if (!LinuxDisplay.CoversVirtualScreen(this))
                 {
-                    var virt = LinuxDisplay.Virtual(this);
-                    Position = new Avalonia.PixelPoint(virt.X, virt.Y);
+                    var virtualScreen = LinuxDisplay.Virtual(this);
+                    Position = new Avalonia.PixelPoint(virtualScreen.X, virtualScreen.Y);
                 }
             }, TimeSpan.FromMilliseconds(250));
 
@@ -96,14 +96,14 @@ public partial class OverlayWindow : Window
     {
         if (_freeze is null) return;
         Size host = HostSize();
-        DipSize window = FreezeRevealMapping.StillDipSize(host.Width, host.Height);
+        DipSize still = FreezeRevealMapping.StillDipSize(host.Width, host.Height);
         Canvas.SetLeft(FreezeImage, 0);
         Canvas.SetTop(FreezeImage, 0);
         if (FreezeRevealMapping.NeedsStillSizeWrite(
-            FreezeImage.Width, FreezeImage.Height, window, 0.5))
+            FreezeImage.Width, FreezeImage.Height, still, 0.5))
         {
-            FreezeImage.Width = window.Width;
-            FreezeImage.Height = window.Height;
+            FreezeImage.Width = still.Width;
+            FreezeImage.Height = still.Height;
         }
     }
 

@@ -32,7 +32,7 @@ public partial class UpdateWindow : Window
                         Progress.Value = percent;
                     }
                 });
-                var appImage = await UpdateService.DownloadSetupAsync(_feed, progress, _cts.Token);
+                var appImage = await UpdateService.DownloadAppImageAsync(_feed, progress, _cts.Token);
                 FfmpegService.TryMakeExecutable(appImage);
                 UpdateService.LaunchLinuxUpdate(appImage);
                 RestartRequested = true;
