@@ -24,7 +24,7 @@ public static class CaptureWindowHints
     }
 
     return session.IsKde
-      ? ["_NET_WM_WINDOW_TYPE_UTILITY", "_NET_WM_WINDOW_TYPE_NORMAL"]
+      ? [Utility, Normal]
       : [];
   }
 

@@ -85,7 +85,7 @@ public sealed class LinuxInstanceChannel : IDisposable
             client.SendTimeout = timeoutMs;
             client.ReceiveTimeout = timeoutMs;
             client.Connect(new UnixDomainSocketEndPoint(path));
-            client.Send(Encoding.UTF8.GetBytes("hello\n"));
+            client.Send(Encoding.UTF8.GetBytes(InstanceHandshake.Hello + "\n"));
             var buffer = new byte[128];
             var n = client.Receive(buffer);
             return InstanceHandshake.ParseReply(Encoding.UTF8.GetString(buffer, 0, Math.Max(0, n)));
@@ -202,7 +202,7 @@ public sealed class LinuxInstanceChannel : IDisposable
                 var n = await client.ReceiveAsync(buffer, SocketFlags.None, timeout.Token);
                 var request = Encoding.UTF8.GetString(buffer, 0, n).Trim();
 
-                if (request == "hello")
+                if (request == InstanceHandshake.Hello)
                 {
                     await client.SendAsync(
                         Encoding.UTF8.GetBytes(InstanceHandshake.Reply(AppVersion.Build) + "\n"),

@@ -559,7 +559,7 @@ public partial class AnnotationWindow : Window
         CommitText();
         _activeText = new TextBox
         {
-            MinWidth = 80,
+            MinWidth = AnnotationTextEdit.MinWidth,
             FontSize = 18,
             FontWeight = FontWeight.SemiBold,
             Background = Brushes.Transparent,
@@ -571,7 +571,7 @@ public partial class AnnotationWindow : Window
         _textHost = new Border
         {
             Child = _activeText,
-            MinWidth = 80,
+            MinWidth = AnnotationTextEdit.MinWidth,
             BorderBrush = new SolidColorBrush(_color),
             BorderThickness = new Avalonia.Thickness(1),
             Background = new SolidColorBrush(Color.FromArgb(40, 0, 0, 0)),
@@ -644,8 +644,8 @@ public partial class AnnotationWindow : Window
     private void ApplyTextOrigin(Point origin)
     {
         if (_textHost is null) return;
-        var size = new DipSize(_textHost.Bounds.Width > 1 ? _textHost.Bounds.Width : 80,
-            _textHost.Bounds.Height > 1 ? _textHost.Bounds.Height : 28);
+        var size = new DipSize(_textHost.Bounds.Width > 1 ? _textHost.Bounds.Width : AnnotationTextEdit.MinWidth,
+            _textHost.Bounds.Height > 1 ? _textHost.Bounds.Height : AnnotationTextEdit.FallbackHeight);
         var clamped = AnnotationTextEdit.ClampToFrame(origin.ToDip(), size, _frameDip);
         Canvas.SetLeft(_textHost, clamped.X);
         Canvas.SetTop(_textHost, clamped.Y);
@@ -791,7 +791,7 @@ public partial class AnnotationWindow : Window
         var frame = AnnotationChromeLayout.ResizeFrame(_frameAtMoveStart,
             new DipPoint(_moveOrigin.X, _moveOrigin.Y),
             new DipPoint(point.X, point.Y),
-            _resizeEdges, MoveBounds(), 8);
+            _resizeEdges, MoveBounds(), AnnotationChromeLayout.MinFrameLength);
         ApplyFrame(frame);
         e.Handled = true;
     }

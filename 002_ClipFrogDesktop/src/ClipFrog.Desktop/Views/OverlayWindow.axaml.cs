@@ -131,7 +131,7 @@ public partial class OverlayWindow : Window
         var rect = CurrentSelection(e.GetPosition(RootCanvas));
         ApplySelection(rect);
 
-        if (rect.Width < 8 || rect.Height < 8)
+        if (rect.Width < OverlaySelectionLayout.MinSelection || rect.Height < OverlaySelectionLayout.MinSelection)
         {
             Close();
             return;

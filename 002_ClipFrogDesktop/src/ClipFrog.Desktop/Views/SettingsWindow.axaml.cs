@@ -239,6 +239,6 @@ public partial class SettingsWindow : Avalonia.Controls.Window
 
   private void OnResetChrome(object? sender, RoutedEventArgs e)
   {
-    ChromeBox.Text = "#8CD154";
+    ChromeBox.Text = ChromeAccent.Default;
   }
 }
