@@ -794,7 +794,7 @@ public partial class App : Application
             return _dialogHost;
         }
 
-        var host = new Window
+        _dialogHost = new Window
         {
             Width = 1,
             Height = 1,
@@ -807,7 +807,6 @@ public partial class App : Application
             Position = new PixelPoint(-32000, -32000),
             Title = "ClipFrog",
         };
-        _dialogHost = host;
         _dialogHost.Show();
         return _dialogHost;
     }

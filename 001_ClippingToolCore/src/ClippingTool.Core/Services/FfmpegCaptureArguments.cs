@@ -31,10 +31,9 @@ public static class FfmpegCaptureArguments
 
         var width = Math.Max(2, region.EvenWidth);
         var height = Math.Max(2, region.EvenHeight);
-        var draw = settings.CaptureCursor ? 1 : 0;
 
         return $"-y -f x11grab -framerate {settings.Fps} -video_size {width}x{height} " +
-               $"-draw_mouse {draw} -i {display}+{region.PhysicalX},{region.PhysicalY} {DurationArg(settings)}" +
+               $"-draw_mouse {(settings.CaptureCursor ? 1 : 0)} -i {display}+{region.PhysicalX},{region.PhysicalY} {DurationArg(settings)}" +
                $"-c:v libx264 -preset veryfast -pix_fmt yuv420p " +
                $"-movflags +faststart {Quote(outputPath)}";
     }

@@ -106,8 +106,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
 
   private async void OnBrowse(object? sender, RoutedEventArgs e)
   {
-    var picker = StorageProvider;
-    var folders = await picker.OpenFolderPickerAsync(new FolderPickerOpenOptions
+    var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
     {
       Title = "Save folder",
       AllowMultiple = false
