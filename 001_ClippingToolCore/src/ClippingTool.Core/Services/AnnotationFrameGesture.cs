@@ -15,7 +15,7 @@ public static class AnnotationFrameGesture
     /// <summary>No desktop/window capture while the frame moves; gesture uses the frozen bitmap.</summary>
     public const bool RecapturesScreenDuringGesture = false;
 
-    /// <summary>For bright-frame reveal: update the dashed rect first; dim paint keeps a stable audit size.</summary>
+    /// <summary>For bright-frame reveal: update the dashed rect first; dim paint keeps a stable size.</summary>
     public const bool UpdatesDimmerHoleDuringGesture = false;
     public const bool UsesStaticFullShade = true;
     public const bool RevealsBrightFreezeWithClipHost = true;

@@ -2,7 +2,7 @@ namespace ClippingTool.Services;
 
 /// <summary>
 /// Keeps frame chrome full-size during a move/resize gesture and reconciles once
-/// when the gesture ends so AvaloniaXaml cannot permanently clip rails to 1×1.
+/// when the gesture ends so Avalonia layout cannot permanently clip rails to 1×1.
 /// </summary>
 /// <remarks>
 /// Frame chrome is not remapped layout-side during gestures — only RenderTransform runs.
@@ -11,7 +11,7 @@ namespace ClippingTool.Services;
 /// </remarks>
 public sealed class AnnotationGestureChrome
 {
-    /// <summary>No MapChrome/layout work for ticks-only chrome while a gesture is active.</summary>
+    /// <summary>No PlaceChrome/layout work for ticks-only chrome while a gesture is active.</summary>
     public const bool RemapsRegionDuringGesture = false;
 
     public const bool KeepsLayoutSizeWhileHidden = true;

@@ -84,11 +84,11 @@ public readonly record struct DisplaySpace(
         return relPhysical <= 0.05 && relDip > 0.15;
     }
 
-    // A WPF Window on a display at another DPI can first report the physical
-    // virtual-screen dimensions, then Loaded may re-enter MoveToScreen while
-    // ActualWidth still contains that pixel value. Normalise from the scale we
-    // have just computed for this display; never read PresentationSource
-    // during window construction or overlay re-entry.
+    // A window on a display at another scale can first report the physical
+    // virtual-screen dimensions as its size, and a re-placement may still read
+    // that pixel value. Normalise from the scale we have just computed for this
+    // display; never read the window's own scaling during construction or
+    // overlay re-entry.
     public double ResolveHostWidth(double actual, double configured)
         => ResolveHostExtent(actual, configured, PhysicalWidth, DipSize.Width);
 

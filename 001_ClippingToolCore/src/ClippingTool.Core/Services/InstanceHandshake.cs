@@ -4,9 +4,9 @@ namespace ClippingTool.Services;
 
 /// <summary>
 /// Wire rules for the single-instance handshake: when a launched binary finds
-/// a pipe owner, it asks the running instance for its build version over the
+/// a socket owner, it asks the running instance for its build version over the
 /// <c>hello</c> request — and when that build differs from its own, it asks the
-/// owner to step down so the new binary can take over. Kept free of any pipe,
+/// owner to step down so the new binary can take over. Kept free of any socket,
 /// process or UI types so the replacement policy is unit-testable.
 /// </summary>
 public static class InstanceHandshake
