@@ -3,7 +3,7 @@ using ClippingTool.Services;
 
 namespace ClippingTool.Core.Tests;
 
-/// <summary>Rules of the first commit that the capture jobs rest on.</summary>
+/// <summary>Rules that capturing rests on.</summary>
 public sealed class CaptureRulesTests
 {
     [Fact]

@@ -20,13 +20,13 @@ public sealed class DownloadSiteTests : IDisposable
     {
         Directory.CreateDirectory(Site("clipfrog"));
         Directory.CreateDirectory(Site("ffmpeg/linux-x64"));
-        var stub = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(stub, "stubs", "download-server.py")))
+        var repository = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repository, "stubs", "download-server.py")))
         {
-            stub = Path.GetDirectoryName(stub)!;
+            repository = Path.GetDirectoryName(repository)!;
         }
 
-        var info = new ProcessStartInfo("python3", [Path.Combine(stub, "stubs", "download-server.py"), Site("")])
+        var info = new ProcessStartInfo("python3", [Path.Combine(repository, "stubs", "download-server.py"), Site("")])
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -75,7 +75,7 @@ public sealed class DownloadSiteTests : IDisposable
         var reports = new List<UpdateDownloadProgress>();
 
         var path = await UpdateService.DownloadAppImageAsync(
-            new UpdateFeed("99.1.0", "", "ClipFrog-x86_64.AppImage"), new Sync<UpdateDownloadProgress>(reports.Add), CancellationToken.None);
+            new UpdateFeed("99.1.0", "", "ClipFrog-x86_64.AppImage"), new SyncProgress<UpdateDownloadProgress>(reports.Add), CancellationToken.None);
 
         Assert.Equal(appImage, path);
         Assert.Equal(script, File.ReadAllText(appImage));
@@ -93,19 +93,19 @@ public sealed class DownloadSiteTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
         var folder = Path.GetDirectoryName(FfmpegService.DownloadedPath)!;
 
-        var missing = await Assert.ThrowsAsync<IOException>(() => new FfmpegService().EnsureAsync(new Sync<FfmpegProgress>(_ => { }), CancellationToken.None));
+        var missing = await Assert.ThrowsAsync<IOException>(() => new FfmpegService().EnsureAsync(new SyncProgress<FfmpegProgress>(_ => { }), CancellationToken.None));
         Assert.Contains("404", missing.Message);
         Assert.Empty(Directory.GetFiles(folder));
 
         var binary = "#!/bin/sh\necho ffmpeg\n" + new string('#', 1_000_000) + "\n";
         File.WriteAllText(Site("ffmpeg/linux-x64/ffmpeg"), binary);
         using var cancel = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FfmpegService().EnsureAsync(new Sync<FfmpegProgress>(_ => cancel.Cancel()), cancel.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FfmpegService().EnsureAsync(new SyncProgress<FfmpegProgress>(_ => cancel.Cancel()), cancel.Token));
         Assert.Empty(Directory.GetFiles(folder));
 
         var ffmpeg = new FfmpegService();
         var reports = new List<FfmpegProgress>();
-        await ffmpeg.EnsureAsync(new Sync<FfmpegProgress>(reports.Add), CancellationToken.None);
+        await ffmpeg.EnsureAsync(new SyncProgress<FfmpegProgress>(reports.Add), CancellationToken.None);
         Assert.Equal(FfmpegService.DownloadedPath, ffmpeg.CurrentPath);
         Assert.True(ffmpeg.IsReady);
         Assert.Equal(binary, File.ReadAllText(FfmpegService.DownloadedPath));
@@ -136,7 +136,7 @@ public sealed class DownloadSiteTests : IDisposable
         Site("clipfrog/latest.json"), $$"""{"version": "{{version}}", "notes": "Faster.", "appImageUrl": "ClipFrog-x86_64.AppImage"}""");
 
     /// <summary>Reports on the downloading thread, so a test sees every report in order.</summary>
-    private sealed class Sync<T>(Action<T> report) : IProgress<T>
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
     }

@@ -2,7 +2,7 @@ using ClippingTool.Services;
 
 namespace ClippingTool.Core.Tests;
 
-/// <summary>Rules of the first commit that the start, instance and autostart jobs rest on.</summary>
+/// <summary>Rules that the start, the single instance and autostart rest on.</summary>
 public sealed class InstanceRulesTests
 {
     [Fact]

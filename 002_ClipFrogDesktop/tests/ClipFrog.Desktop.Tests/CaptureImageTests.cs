@@ -104,10 +104,10 @@ public sealed class CaptureImageTests(DesktopHost host)
         run.Environment["CLIPFROG_ANNOTATE_ACTION"] = "save";
         run.StartResident("--tray");
 
-        string Setup() => DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "FFmpeg$");
+        string SetupWindow() => DesktopInput.Xdotool(host, "search", "--onlyvisible", "--name", "FFmpeg$");
         run.Run("--capture-image");
-        Assert.True(ClipFrogRun.WaitFor(() => Setup() != ""), "No FFmpeg download was offered.\n" + run.Trace);
-        DesktopInput.RequestClose(host, Setup());
+        Assert.True(ClipFrogRun.WaitFor(() => SetupWindow() != ""), "No FFmpeg download was offered.\n" + run.Trace);
+        DesktopInput.RequestClose(host, SetupWindow());
         // The freeze then fails; the cancel key is let go while its message is still shown.
         Assert.True(run.WaitForTrace("still backend Portal failed"), run.Trace);
         Assert.True(run.WaitForTrace("cancel-key released", 5000), run.Trace);

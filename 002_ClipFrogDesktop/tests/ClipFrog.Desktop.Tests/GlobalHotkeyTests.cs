@@ -37,7 +37,7 @@ public sealed class GlobalHotkeyTests(DesktopHost host)
         var run = new ClipFrogRun(host);
         Directory.CreateDirectory(Path.Combine(run.ConfigHome, "ClipFrog"));
         File.WriteAllText(
-            Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"),
+            run.SettingsPath,
             $$"""{"ImageHotkey":"{{image}}","MotionHotkey":"{{motion}}"}""");
         run.StartResident("--tray");
         return run;

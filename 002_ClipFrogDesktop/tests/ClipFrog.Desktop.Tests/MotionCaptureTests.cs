@@ -106,7 +106,7 @@ public sealed class MotionCaptureTests(DesktopHost host)
         var saved = Path.Combine(run.Home, "saved");
         Directory.CreateDirectory(Path.Combine(run.ConfigHome, "ClipFrog"));
         File.WriteAllText(
-            Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"),
+            run.SettingsPath,
             JsonSerializer.Serialize(new
             {
                 MaxDurationSeconds = maxSeconds,

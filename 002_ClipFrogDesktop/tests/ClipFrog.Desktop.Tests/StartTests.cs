@@ -9,7 +9,7 @@ namespace ClipFrog.Desktop.Tests;
 public sealed class StartTests(DesktopHost host)
 {
     // Offsets of Settings' controls from its left edge and bottom once scrolled to its end (no tray notice).
-    private static readonly (int X, int Y) Save = (467, 38), Quit = (186, 38), Reset = (448, 219),
+    private static readonly (int FromLeft, int FromBottom) Save = (467, 38), Quit = (186, 38), Reset = (448, 219),
         Fps = (340, 753), Scale = (340, 713), Login = (46, 529);
 
     [Fact]

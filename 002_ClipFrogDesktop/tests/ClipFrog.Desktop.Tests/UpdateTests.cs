@@ -31,7 +31,7 @@ public sealed class UpdateTests(DesktopHost host)
         Assert.True(app.WaitForExit(20000), "The old instance did not quit.");
 
         run.Environment.Remove("APPIMAGE");
-        File.WriteAllText(Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"), """{"AutoInstallUpdates": true, "ShowUpdatePopup": true}""");
+        File.WriteAllText(run.SettingsPath, """{"AutoInstallUpdates": true, "ShowUpdatePopup": true}""");
         run.Start("--tray");
         Assert.True(ClipFrogRun.WaitFor(() => run.VisibleWindowNames().Contains("ClipFrog update")), "No Update / Later prompt.");
 
@@ -40,7 +40,7 @@ public sealed class UpdateTests(DesktopHost host)
         File.Delete(marker);
         run.Environment["APPIMAGE"] = appImage;
         run.Environment["CLIPFROG_SELECTION"] = "100,100,401,301";
-        File.WriteAllText(Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"), """{"AutoInstallUpdates": true}""");
+        File.WriteAllText(run.SettingsPath, """{"AutoInstallUpdates": true}""");
         app = run.Start("--capture-image");
         Assert.True(run.WaitForTrace("selection finished"), run.Trace);
         Assert.True(ClipFrogRun.WaitFor(() => run.VisibleWindowNames().Contains("ClipFrog update")), "No Update / Later prompt over the capture.");
@@ -61,7 +61,7 @@ public sealed class UpdateTests(DesktopHost host)
         File.WriteAllText(appImage, "old");
         run.Environment["APPIMAGE"] = appImage;
         Directory.CreateDirectory(Path.Combine(run.ConfigHome, "ClipFrog"));
-        File.WriteAllText(Path.Combine(run.ConfigHome, "ClipFrog", "settings.json"), settings);
+        File.WriteAllText(run.SettingsPath, settings);
         return (appImage, marker, script);
     }
 
