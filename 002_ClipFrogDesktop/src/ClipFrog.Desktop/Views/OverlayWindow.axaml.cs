@@ -131,7 +131,7 @@ public partial class OverlayWindow : Window
         var rect = CurrentSelection(e.GetPosition(RootCanvas));
         ApplySelection(rect);
 
-        if (rect.Width < OverlaySelectionLayout.MinSelection || rect.Height < OverlaySelectionLayout.MinSelection)
+        if (!OverlaySelectionLayout.IsUsableSelection(rect))
         {
             Close();
             return;
