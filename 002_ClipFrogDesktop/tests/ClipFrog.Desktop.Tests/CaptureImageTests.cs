@@ -112,7 +112,7 @@ public sealed class CaptureImageTests(DesktopHost host)
         Assert.True(run.WaitForTrace("still backend Portal failed"), run.Trace);
         Assert.True(run.WaitForTrace("cancel-key released", 5000), run.Trace);
 
-        File.Copy(Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v ffmpeg")).Trim(), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
+        File.Copy(Which(run, "ffmpeg"), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
         run.Run("--capture-image");
         SavedPng(run);
         Assert.True(File.Exists(Path.Combine(run.DataHome, "ClipFrog", "ffmpeg", "ffmpeg")));
@@ -125,10 +125,10 @@ public sealed class CaptureImageTests(DesktopHost host)
         using var run = new ClipFrogRun(host);
         var site = Path.Combine(run.Root, "site");
         Directory.CreateDirectory(Path.Combine(site, "ffmpeg", "linux-x64"));
-        File.Copy(Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v ffmpeg")).Trim(), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
+        File.Copy(Which(run, "ffmpeg"), Path.Combine(site, "ffmpeg", "linux-x64", "ffmpeg"));
         run.ServeDownloads(site);
         var tools = Directory.CreateDirectory(Path.Combine(run.Root, "bin")).FullName;
-        File.CreateSymbolicLink(Path.Combine(tools, "gnome-screenshot"), Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v gnome-screenshot")).Trim());
+        File.CreateSymbolicLink(Path.Combine(tools, "gnome-screenshot"), Which(run, "gnome-screenshot"));
         run.Environment["PATH"] = tools;
         run.Environment["XDG_CURRENT_DESKTOP"] = "GNOME";
         run.UseTrayHost();
@@ -193,6 +193,9 @@ public sealed class CaptureImageTests(DesktopHost host)
             "-i", $"{host.Display}+{X + monitorLeft},{Y}", "-frames:v", "1", reference);
         return reference;
     }
+
+    /// <summary>Where the test's own PATH finds <paramref name="command"/>.</summary>
+    private string Which(ClipFrogRun run, string command) => Encoding.UTF8.GetString(Tool(run, "sh", "-c", "command -v " + command)).Trim();
 
     /// <summary>Runs an X11 or FFmpeg tool on the test display and returns its standard output.</summary>
     private byte[] Tool(ClipFrogRun run, string file, params string[] args)
