@@ -12,6 +12,7 @@ public readonly record struct DisplaySpace(
 )
 {
     public const double DefaultDpi = 96.0;
+    private const double MinPlausibleDpi = 48.0;
 
     public static DisplaySpace FromPhysical(int originX, int originY, int width, int height, double dipScale)
     {
@@ -44,7 +45,7 @@ public readonly record struct DisplaySpace(
         if (windowScale > 1.01 && Math.Abs(logScale - 1.0) <= 0.01)
             return windowScale;
 
-        if (windowScale >= 0.5)
+        if (double.IsFinite(windowDpi) && windowDpi >= MinPlausibleDpi)
             return windowScale;
 
         return logScale >= 0.5 ? logScale : 1.0;
@@ -52,7 +53,7 @@ public readonly record struct DisplaySpace(
 
     public static double ScaleFromDpi(double dpi)
     {
-        if (!double.IsFinite(dpi) || dpi < 48.0)
+        if (!double.IsFinite(dpi) || dpi < MinPlausibleDpi)
             return 1.0;
         return dpi / DefaultDpi;
     }
