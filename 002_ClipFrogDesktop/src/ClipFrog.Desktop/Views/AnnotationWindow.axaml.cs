@@ -936,7 +936,8 @@ public partial class AnnotationWindow : Window
         if (LinuxClipboardService.WaylandToolFirst) Hide();
         try
         {
-            await export(image);
+            using (image)
+                await export(image);
         }
         catch (Exception exception)
         {

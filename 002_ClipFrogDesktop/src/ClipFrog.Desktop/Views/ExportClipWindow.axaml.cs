@@ -248,7 +248,9 @@ public partial class ExportClipWindow : Window
       await using var memory = new MemoryStream();
       await stream.CopyToAsync(memory, cancellationToken);
       memory.Position = 0;
+      var previous = PreviewImage.Source;
       PreviewImage.Source = new Bitmap(memory);
+      (previous as IDisposable)?.Dispose();
     }
     catch (OperationCanceledException)
     {
