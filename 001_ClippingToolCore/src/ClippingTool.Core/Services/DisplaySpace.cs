@@ -12,7 +12,6 @@ public readonly record struct DisplaySpace(
 )
 {
     public const double DefaultDpi = 96.0;
-    private const double MinPlausibleDpi = 48.0;
 
     public static DisplaySpace FromPhysical(int originX, int originY, int width, int height, double dipScale)
     {
@@ -45,7 +44,7 @@ public readonly record struct DisplaySpace(
         if (windowScale > 1.01 && Math.Abs(logScale - 1.0) <= 0.01)
             return windowScale;
 
-        if (double.IsFinite(windowDpi) && windowDpi >= MinPlausibleDpi)
+        if (IsPlausibleDpi(windowDpi))
             return windowScale;
 
         return logScale >= 0.5 ? logScale : 1.0;
@@ -53,10 +52,12 @@ public readonly record struct DisplaySpace(
 
     public static double ScaleFromDpi(double dpi)
     {
-        if (!double.IsFinite(dpi) || dpi < MinPlausibleDpi)
+        if (!IsPlausibleDpi(dpi))
             return 1.0;
         return dpi / DefaultDpi;
     }
+
+    private static bool IsPlausibleDpi(double dpi) => double.IsFinite(dpi) && dpi >= 48.0;
 
     public static double NormalizeScale(double scale)
     {
